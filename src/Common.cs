@@ -1,13 +1,5 @@
 namespace IxdeVio
 {
-    /// <summary>What a "touched" hotbar slot refers to (bag item vs learned skill).</summary>
-    public enum HotbarDragKind
-    {
-        None,
-        Item,
-        Skill,
-    }
-
     /// <summary>Result of starting a drag on a hotbar slot. ItemId is the item or skill id;
     /// SourceSlotIndex is the 0-based hotbar index.</summary>
     public sealed class HotbarDragPayload

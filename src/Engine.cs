@@ -886,3 +886,12 @@ namespace IxdeVio
         }
     }
 }
+
+namespace IxdeVio
+{
+    /// <summary>A download or install step that failed after its retries.</summary>
+    public sealed class FetchException : Exception
+    {
+        public FetchException(string message) : base(message) { }
+    }
+}
