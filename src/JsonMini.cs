@@ -27,7 +27,7 @@ namespace IxdeVio
         public static Dictionary<string, object> AsObj(object o) { return o as Dictionary<string, object>; }
         public static List<object> AsList(object o) { return o as List<object>; }
 
-        static object Get(Dictionary<string, object> d, string k)
+        public static object Get(Dictionary<string, object> d, string k)
         {
             object v;
             return d != null && k != null && d.TryGetValue(k, out v) ? v : null;

@@ -175,7 +175,7 @@ namespace IxdeVio
                 File.WriteAllText(Path.Combine(work, "launcher.json"), "{\"language\":\"en\",\"gatePort\":1976}", Encoding.ASCII);
 
                 // gap state: manifest has no launcherEn block -> EN worker must skip
-                SelfUpdateResult skRes = SelfUpdate.Run(null, runningEn, "w906b", false, null, withoutEn, null, true, false, false);
+                ApplyResult skRes = SelfUpdate.Run(null, runningEn, "w906b", false, null, withoutEn, null, true, false, false);
                 Check("run_en_tc_only_skipped", skRes.Status == "skipped" && !skRes.ShouldExit && File.ReadAllText(runningEn) == "CURRENT-EN-BUILD",
                     skRes.Status + " " + skRes.Message);
 
@@ -184,7 +184,7 @@ namespace IxdeVio
                 // The manifest md5 is computed from the running file itself, so only an exact
                 // content match yields uptodate.
                 Manifest sameEn = Manifest.Parse("{\"launcherEn\":{\"p\":\"Launcher_EN.exe\",\"version\":\"w888\",\"md5\":\"" + curMd5 + "\"}}");
-                SelfUpdateResult utRes = SelfUpdate.Run(null, runningEn, "w906b", false, null, sameEn, null, true, false, false);
+                ApplyResult utRes = SelfUpdate.Run(null, runningEn, "w906b", false, null, sameEn, null, true, false, false);
                 Check("run_en_hash_match_uptodate", utRes.Status == "uptodate" && !utRes.ShouldExit && File.ReadAllText(runningEn) == "CURRENT-EN-BUILD",
                     utRes.Status + " " + utRes.Message);
 
@@ -203,7 +203,7 @@ namespace IxdeVio
                     File.Copy(payloadPath, dest, true);
                     return true;
                 };
-                SelfUpdateResult enApply = SelfUpdate.Run(null, runningEn, "w906b", false, null, newEn, stubFetch, true, false, false);
+                ApplyResult enApply = SelfUpdate.Run(null, runningEn, "w906b", false, null, newEn, stubFetch, true, false, false);
                 // Run only stages the download; the running exe and launcher.json must still hold
                 // their old content and the process must not be asked to exit.
                 Check("run_en_new_version_staged_not_applied",

@@ -1,0 +1,194 @@
+using System;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Globalization;
+
+namespace IxdeVio
+{
+    /// <summary>
+    /// One top-up gift tier: the amount in USD, its crystal value (1 USD = 7.8 crystals), the
+    /// gift text and short tag in both languages, the row's accent colour and its icon keys (the
+    /// first one is drawn).
+    /// </summary>
+    public sealed class TopupTierSpec
+    {
+        public readonly int Usd;
+        public readonly string CrystalsTextTc, CrystalsTextEn;
+        public readonly string RewardTc, RewardEn;
+        public readonly string TagTc, TagEn;
+        public readonly Color AccentColor;
+        public readonly string[] IconKeys;
+
+        public TopupTierSpec(int usd, string rewardTc, string rewardEn, string tagTc, string tagEn,
+            Color accentColor, params string[] iconKeys)
+        {
+            Usd = usd;
+            // The crystal amount follows the 7.8 rate shown on the rail, rounded down to whole
+            // crystals, without group separators to keep the amount line short.
+            string crystals = (usd * 78 / 10).ToString(CultureInfo.InvariantCulture);
+            CrystalsTextTc = crystals + " 水晶";
+            CrystalsTextEn = crystals + " Crystals";
+            RewardTc = rewardTc;
+            RewardEn = rewardEn;
+            TagTc = tagTc;
+            TagEn = tagEn;
+            AccentColor = accentColor;
+            IconKeys = (iconKeys != null && iconKeys.Length > 0) ? iconKeys : new string[] { "" };
+        }
+    }
+
+    // 儲值豪禮:五檔金額與贈品、字體挑選、開啟儲值頁、檔位小圖示。
+    public static class TopupGiftCatalog
+    {
+        public static readonly TopupTierSpec[] Tiers = new TopupTierSpec[]
+        {
+            new TopupTierSpec(50, "新手補給：強力體力恢復劑 ×50、SP神仙水 ×50", "Starter supplies: 50 Strong HP Potions + 50 SP Elixirs",
+                "入門", "Starter", Color.FromArgb(64, 200, 180), "crystal"),
+            new TopupTierSpec(100, "精靈照護包：超級精靈飼料 ×30、高級力量果實 ×5", "Fairy care: 30 Super Fairy Rations + 5 Hi STR Fruits",
+                "熱門", "Popular", Color.FromArgb(96, 160, 240), "gift"),
+            new TopupTierSpec(300, "守護者之盾（30 天）、經驗加倍卷軸 ×10", "Guardian Shield (30 days) + 10 Double-EXP Scrolls",
+                "超值", "Value", Color.FromArgb(176, 124, 240), "shield"),
+            new TopupTierSpec(500, "王者冠冕時裝、強化保護符 ×20", "Royal Crown outfit + 20 Enchant Guards",
+                "豪華", "Deluxe", Color.FromArgb(240, 150, 70), "crown"),
+            new TopupTierSpec(1000, "神武兌換券 ×1、至尊稱號「海上霸主」", "Divine Weapon voucher + title \"Lord of the Seas\"",
+                "至尊", "Top", Color.FromArgb(242, 216, 136), "sword")
+        };
+
+        /// <summary>
+        /// First installed family from the preferred list, sized by UiScale.FontMul; the system
+        /// default family when none is installed.
+        /// </summary>
+        public static Font PickFont(float size, FontStyle style)
+        {
+            string[] prefer = { "Microsoft JhengHei", "PMingLiU", "SimSun", "Segoe UI" };
+            float sz = size * UiScale.FontMul;
+            using (System.Drawing.Text.InstalledFontCollection ifc = new System.Drawing.Text.InstalledFontCollection())
+            {
+                foreach (string pref in prefer)
+                    foreach (FontFamily fam in ifc.Families)
+                        if (fam.Name == pref) return new Font(fam.Name, sz, style);
+            }
+            return new Font(SystemFonts.DefaultFont.Name, sz, style);
+        }
+
+        /// <summary>
+        /// Opens the top-up gift page in the default browser. A failure is logged, never thrown,
+        /// because this runs straight from a click.
+        /// </summary>
+        public static void OpenTopupPage(Cfg cfg, Log log)
+        {
+            string url = cfg == null ? "" : cfg.ResolveTopupGiftUrl();
+            try
+            {
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
+            }
+            catch (Exception ex)
+            {
+                if (log != null) log.Say("WARN 儲值豪禮頁開啟失敗: " + url + " " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Draws the icon stored under key in VipIconAssets, pixel-aligned; keys without stored
+        /// art get a plain drawn glyph (crystal, gift, shield, crown, sword; any other key a
+        /// crystal).
+        /// </summary>
+        public static void DrawIconCrisp(Graphics g, string key, Rectangle r)
+        {
+            if (r.Width <= 0 || r.Height <= 0) return;
+            GraphicsState st = g.Save();
+            try
+            {
+                Image img = VipIconAssets.GetByKey(key);
+                if (img != null)
+                {
+                    // Whole-number scale factors use nearest-neighbour so pixel art stays sharp;
+                    // other sizes are smoothed.
+                    bool whole = img.Width > 0 && img.Height > 0 && r.Width % img.Width == 0 && r.Height % img.Height == 0;
+                    g.InterpolationMode = whole ? InterpolationMode.NearestNeighbor : InterpolationMode.HighQualityBicubic;
+                    g.PixelOffsetMode = PixelOffsetMode.Half;
+                    g.DrawImage(img, r);
+                    return;
+                }
+                g.SmoothingMode = SmoothingMode.AntiAlias;
+                g.PixelOffsetMode = PixelOffsetMode.HighQuality;
+                DrawGlyph(g, key ?? "", r);
+            }
+            finally { g.Restore(st); }
+        }
+
+        static void DrawGlyph(Graphics g, string key, Rectangle r)
+        {
+            UiTheme th = UiTheme.Current;
+            // Glyphs are drawn in a centred square so they keep their proportions.
+            int s = Math.Min(r.Width, r.Height);
+            float x = r.X + (r.Width - s) / 2f, y = r.Y + (r.Height - s) / 2f;
+            Func<float, float, PointF> P = (u, v) => new PointF(x + u * s, y + v * s);
+            using (Pen pen = new Pen(th.AccentGlow, Math.Max(1.2f, s / 14f)))
+            using (SolidBrush fill = new SolidBrush(Color.FromArgb(90, th.Accent)))
+            {
+                pen.LineJoin = LineJoin.Round;
+                pen.StartCap = LineCap.Round;
+                pen.EndCap = LineCap.Round;
+                switch (key)
+                {
+                    case "gift":
+                    {
+                        RectangleF box = new RectangleF(x + s * 0.14f, y + s * 0.42f, s * 0.72f, s * 0.46f);
+                        RectangleF lid = new RectangleF(x + s * 0.08f, y + s * 0.28f, s * 0.84f, s * 0.14f);
+                        g.FillRectangle(fill, box);
+                        g.DrawRectangle(pen, box.X, box.Y, box.Width, box.Height);
+                        g.DrawRectangle(pen, lid.X, lid.Y, lid.Width, lid.Height);
+                        g.DrawLine(pen, P(0.5f, 0.28f), P(0.5f, 0.88f));
+                        g.DrawBezier(pen, P(0.5f, 0.28f), P(0.3f, 0.05f), P(0.15f, 0.22f), P(0.5f, 0.28f));
+                        g.DrawBezier(pen, P(0.5f, 0.28f), P(0.7f, 0.05f), P(0.85f, 0.22f), P(0.5f, 0.28f));
+                        break;
+                    }
+                    case "shield":
+                    {
+                        using (GraphicsPath p = new GraphicsPath())
+                        {
+                            p.AddLine(P(0.5f, 0.1f), P(0.85f, 0.22f));
+                            p.AddBezier(P(0.85f, 0.22f), P(0.85f, 0.6f), P(0.7f, 0.78f), P(0.5f, 0.9f));
+                            p.AddBezier(P(0.5f, 0.9f), P(0.3f, 0.78f), P(0.15f, 0.6f), P(0.15f, 0.22f));
+                            p.CloseFigure();
+                            g.FillPath(fill, p);
+                            g.DrawPath(pen, p);
+                        }
+                        g.DrawLine(pen, P(0.5f, 0.24f), P(0.5f, 0.76f));
+                        break;
+                    }
+                    case "crown":
+                    {
+                        PointF[] crown = {
+                            P(0.12f, 0.76f), P(0.12f, 0.32f), P(0.32f, 0.52f), P(0.5f, 0.22f),
+                            P(0.68f, 0.52f), P(0.88f, 0.32f), P(0.88f, 0.76f) };
+                        g.FillPolygon(fill, crown);
+                        g.DrawPolygon(pen, crown);
+                        g.DrawLine(pen, P(0.12f, 0.86f), P(0.88f, 0.86f));
+                        break;
+                    }
+                    case "sword":
+                    {
+                        PointF[] blade = { P(0.78f, 0.12f), P(0.88f, 0.12f), P(0.88f, 0.22f), P(0.38f, 0.72f), P(0.28f, 0.62f) };
+                        g.FillPolygon(fill, blade);
+                        g.DrawPolygon(pen, blade);
+                        g.DrawLine(pen, P(0.2f, 0.56f), P(0.44f, 0.8f));
+                        g.DrawLine(pen, P(0.32f, 0.68f), P(0.14f, 0.86f));
+                        break;
+                    }
+                    default:
+                    {
+                        PointF[] gem = { P(0.3f, 0.18f), P(0.7f, 0.18f), P(0.9f, 0.4f), P(0.5f, 0.88f), P(0.1f, 0.4f) };
+                        g.FillPolygon(fill, gem);
+                        g.DrawPolygon(pen, gem);
+                        g.DrawLine(pen, P(0.1f, 0.4f), P(0.9f, 0.4f));
+                        g.DrawLine(pen, P(0.38f, 0.4f), P(0.5f, 0.88f));
+                        g.DrawLine(pen, P(0.62f, 0.4f), P(0.5f, 0.88f));
+                        break;
+                    }
+                }
+            }
+        }
+    }
+}

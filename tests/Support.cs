@@ -1,0 +1,81 @@
+extern alias portal;
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using portal::IxdeVio.Stubs;
+using Xunit;
+
+// L10n.Current and the launcher's statics are process-wide, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace IxdeVio.Tests
+{
+    /// <summary>A scratch folder with a laid-out portal stand-in serving it on 127.0.0.1.</summary>
+    public sealed class Portal : IDisposable
+    {
+        public readonly string Dir;
+        public readonly string Root;
+        public readonly PortalServer Server;
+
+        public Portal(string launcherExe = null, string gameExe = null)
+        {
+            Dir = Temp.NewDir();
+            Root = Path.Combine(Dir, "portal");
+            int port = FreePort();
+            PortalLayout.Build(Root, port, gameExe, launcherExe);
+            Server = new PortalServer(Root, port);
+            Server.Start();
+        }
+
+        public string ClientUrl { get { return Server.BaseUrl + "/client/"; } }
+        public string ClientFile(string rel) { return Path.Combine(Root, "client", rel); }
+        public string Install { get { return Path.Combine(Dir, "client"); } }
+        public string Installed(string rel) { return Path.Combine(Install, rel); }
+
+        public Cfg NewCfg(string lang = "tc")
+        {
+            return new Cfg
+            {
+                BaseUrl = ClientUrl, InstallDir = Install, Language = lang,
+                ApiBaseUrl = Server.BaseUrl, WheelUrl = Server.BaseUrl + "/wheel.html",
+                SignInUrl = Server.BaseUrl + "/sign.html", TopupGiftUrl = Server.BaseUrl + "/topup-gift.html",
+            };
+        }
+
+        public Engine NewEngine(string lang = "tc")
+        {
+            return new Engine(NewCfg(lang), new Log(Path.Combine(Dir, "test.log")));
+        }
+
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        public void Dispose()
+        {
+            Server.Dispose();
+            Temp.Delete(Dir);
+        }
+    }
+
+    public static class Temp
+    {
+        public static string NewDir()
+        {
+            string d = Path.Combine(Path.GetTempPath(), "ixdevio-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(d);
+            return d;
+        }
+
+        public static void Delete(string dir)
+        {
+            try { Directory.Delete(dir, true); } catch (Exception) { }
+        }
+    }
+}
