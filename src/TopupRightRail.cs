@@ -113,7 +113,7 @@ namespace IxdeVio
                         + L10n.T(t.RewardTc, t.RewardEn));
                 }
                 else if (cta)
-                    tip.SetToolTip(this, "https://gifts.example/topup-gift.html");
+                    tip.SetToolTip(this, cfg.ResolveTopupGiftUrl());
                 else if (det)
                     tip.SetToolTip(this, L10n.T("查看完整儲值豪禮與神武規格", "Open full Top-Up Gifts & Weapon showcase"));
                 else

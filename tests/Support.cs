@@ -73,6 +73,18 @@ namespace IxdeVio.Tests
             return d;
         }
 
+        /// <summary>Pumps the window messages of this thread until the condition holds.</summary>
+        public static void Pump(Func<bool> until, int seconds = 60)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!until())
+            {
+                Assert.True(DateTime.UtcNow < end, "timed out");
+                System.Windows.Forms.Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+        }
+
         public static void Delete(string dir)
         {
             try { Directory.Delete(dir, true); } catch (Exception) { }
