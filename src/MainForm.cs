@@ -18,7 +18,7 @@ namespace IxdeVio
     public sealed class MainForm : Form
     {
         const int TabNews = 0, TabAccounts = 1, TabTopup = 2, TabSettings = 3;
-        const int BossKeyId = 0x4B01;
+        public const int BossKeyId = 0x4B01;
 
         readonly string dir;
         readonly string cfgPath;
@@ -616,7 +616,8 @@ namespace IxdeVio
                         BeginInvoke((MethodInvoker)delegate
                         {
                             SetStatus(AntiCheatScanner.ForbiddenMessagePrefix + "：" + tool, UiTheme.Current.Bad);
-                            MessageBox.Show(this, AntiCheatScanner.ForbiddenMessagePrefix + "\n" + tool, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                            if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
+                            Activate();
                         });
                     }
                     scanBusy = false;
