@@ -20,7 +20,6 @@ namespace IxdeVio
         const int TabNews = 0, TabAccounts = 1, TabTopup = 2, TabSettings = 3;
         public const int BossKeyId = 0x4B01;
 
-        readonly string dir;
         readonly string cfgPath;
         readonly string exePath;
         readonly bool selfUpdateAtStart;
@@ -42,7 +41,6 @@ namespace IxdeVio
         bool busy, relaunchBusy, scanBusy, gamesHidden, bossKeyOn;
         int superviseTick;
 
-        BannerView banner;
         NavStrip nav;
         Panel[] pages;
         ThemedTextView newsView, topupView;
@@ -62,7 +60,6 @@ namespace IxdeVio
 
         public MainForm(string dir, string exePath, bool selfUpdateAtStart, bool justApplied)
         {
-            this.dir = dir;
             this.exePath = exePath;
             this.selfUpdateAtStart = selfUpdateAtStart;
             this.justApplied = justApplied;
@@ -140,8 +137,7 @@ namespace IxdeVio
             nav = new NavStrip { Dock = DockStyle.Top, BackColor = th.BgDeep };
             nav.SelectedChanged += delegate(int i) { for (int k = 0; k < pages.Length; k++) pages[k].Visible = k == i; };
             Controls.Add(nav);
-            banner = new BannerView { Dock = DockStyle.Top };
-            Controls.Add(banner);
+            Controls.Add(new BannerView { Dock = DockStyle.Top });
 
             superviseTimer = new System.Windows.Forms.Timer { Interval = 1000 };
             superviseTimer.Tick += delegate { Supervise(); };

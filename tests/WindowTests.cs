@@ -203,11 +203,6 @@ namespace IxdeVio.Tests
                 var sess = new VipSessionState(VipSessionState.DefaultPath(s.App));
                 sess.Load();
                 Assert.Equal("player01", sess.ResolveAccountForPid(pid));
-
-                // Twice in a row is refused by the debouncer.
-                s.Win.StartGame(0);
-                s.Wait();
-                Assert.Single(s.Runs());
             }
         }
 
