@@ -112,27 +112,13 @@ namespace IxdeVio {
             Activate();
             if (!autoFetch) return;
 
-            string url = AppendLangEnIfNeeded(cfg.ResolveApiBaseUrl() + "/auction.html");
+            string url = InGameWebPopupForm.AppendLangEnIfNeeded(cfg.ResolveApiBaseUrl() + "/auction.html");
             string tok;
             if (u.Length > 0 && session != null && session.TryGetToken(u, out tok) && !string.IsNullOrEmpty(tok))
-                url = UrlWithToken(url, tok);
+                url = InGameWebPopupForm.UrlWithToken(url, tok);
             currentUrl = url;
             try { browser.Navigate(url); }
             catch (Exception ex) { if (log != null) log.Say("WARN 拍賣行頁面開啟失敗: " + ex.Message); }
-        }
-
-        private static string UrlWithToken(string url, string token) {
-            // Same convention as the event popups: token in the query and, when the URL has no
-            // fragment yet, in the fragment too.
-            string sep = url.IndexOf('?') >= 0 ? "&" : "?";
-            string outUrl = url + sep + "midevan_token=" + Uri.EscapeDataString(token);
-            if (outUrl.IndexOf('#') < 0) outUrl = outUrl + "#token=" + Uri.EscapeDataString(token);
-            return outUrl;
-        }
-
-        private static string AppendLangEnIfNeeded(string url) {
-            if (!L10n.IsEn || url.IndexOf("lang=", StringComparison.OrdinalIgnoreCase) >= 0) return url;
-            return url + (url.IndexOf('?') >= 0 ? "&" : "?") + "lang=en";
         }
 
         public void CloseAndReturnToGame() {

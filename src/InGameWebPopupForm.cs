@@ -184,7 +184,7 @@ namespace IxdeVio {
             lblAuthBadge.Bounds = new Rectangle(badgeX, 0, Math.Max(40, right - badgeX - UiScale.S(8)), headerH);
         }
 
-        private string UrlWithToken(string url, string token) {
+        internal static string UrlWithToken(string url, string token) {
             // With no token the URL is returned unchanged, so refresh and navigation fall back to
             // the bare page.
             if (string.IsNullOrEmpty(url) || string.IsNullOrEmpty(token)) return url;
@@ -197,7 +197,7 @@ namespace IxdeVio {
             return outUrl;
         }
 
-        private static string AppendLangEnIfNeeded(string url) {
+        internal static string AppendLangEnIfNeeded(string url) {
             if (!L10n.IsEn || string.IsNullOrEmpty(url)) return url;
             // Any existing lang parameter, in any case, is kept as is.
             if (url.IndexOf("lang=", StringComparison.OrdinalIgnoreCase) >= 0) return url;
