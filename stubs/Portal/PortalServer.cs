@@ -100,6 +100,9 @@ namespace IxdeVio.Stubs
         void Handle(HttpListenerContext ctx)
         {
             HttpListenerResponse resp = ctx.Response;
+            // One request per connection: Mono's client may reuse a kept-alive connection just as
+            // the listener drops it, and then the request fails.
+            resp.KeepAlive = false;
             try
             {
                 string raw = ctx.Request.RawUrl ?? "/";
