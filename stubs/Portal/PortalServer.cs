@@ -17,9 +17,6 @@ namespace IxdeVio.Stubs
     {
         readonly string root;
         readonly VipStore vip;
-        readonly object sync = new object();
-        readonly List<string> paths = new List<string>();
-        readonly List<string> rangePaths = new List<string>();
         HttpListener listener;
         int port;
 
@@ -32,13 +29,6 @@ namespace IxdeVio.Stubs
 
         public int Port { get { return port; } }
         public string BaseUrl { get { return "http://127.0.0.1:" + port.ToString(CultureInfo.InvariantCulture); } }
-
-        /// <summary>Lifetime of issued tokens in seconds (one hour unless a test shortens it).</summary>
-        public int TokenLifetimeSec
-        {
-            get { return vip.TokenLifetimeSec; }
-            set { vip.TokenLifetimeSec = value; }
-        }
 
         public void Start()
         {
@@ -69,21 +59,6 @@ namespace IxdeVio.Stubs
         /// <summary>Makes a character VIP (one year) or not. Tests only; there is no HTTP way to do it.</summary>
         public void SetVip(int charId, bool isVip) { vip.SetVip(charId, isVip); }
 
-        /// <summary>Requests so far whose URL path (decoded) starts with pathPrefix.</summary>
-        public int CountRequests(string pathPrefix) { return Count(paths, pathPrefix); }
-
-        /// <summary>Requests so far with a Range header whose path starts with pathPrefix.</summary>
-        public int CountRangeRequests(string pathPrefix) { return Count(rangePaths, pathPrefix); }
-
-        int Count(List<string> list, string prefix)
-        {
-            int n = 0;
-            lock (sync)
-                foreach (string p in list)
-                    if (p.StartsWith(prefix ?? "", StringComparison.Ordinal)) n++;
-            return n;
-        }
-
         void AcceptLoop()
         {
             for (;;)
@@ -109,11 +84,6 @@ namespace IxdeVio.Stubs
                 int q = raw.IndexOf('?');
                 string path = Uri.UnescapeDataString(q >= 0 ? raw.Substring(0, q) : raw);
                 string query = q >= 0 ? raw.Substring(q + 1) : "";
-                lock (sync)
-                {
-                    paths.Add(path);
-                    if (ctx.Request.Headers["Range"] != null) rangePaths.Add(path);
-                }
                 if (path.StartsWith("/api/", StringComparison.Ordinal)) Api(ctx, path, query);
                 else Static(ctx, path);
             }
@@ -300,7 +270,7 @@ namespace IxdeVio.Stubs
             r["ok"] = true;
             r["user"] = user;
             r["token"] = vip.IssueToken(user);
-            r["expires_in"] = vip.TokenLifetimeSec;
+            r["expires_in"] = VipStore.TokenLifetimeSec;
             return r;
         }
 

@@ -34,7 +34,7 @@ namespace IxdeVio.Stubs
         readonly string dataPath;
         bool loaded;
         public int FreeDailySec = 3600;
-        public int TokenLifetimeSec = 3600;
+        public const int TokenLifetimeSec = 3600;
 
         static byte[] NewKey()
         {
