@@ -10,7 +10,7 @@ namespace IxdeVio
     /// Minimal JSON reader and writer. Parse gives Dictionary&lt;string, object&gt; for objects,
     /// List&lt;object&gt; for arrays, string, double for every number, bool and null. The typed
     /// getters take a possibly null object and return the default when the key is missing or
-    /// holds another type.
+    /// holds another type. Text that is not JSON parses to null.
     /// </summary>
     public static class JsonMini
     {
@@ -18,10 +18,14 @@ namespace IxdeVio
         {
             json = json ?? "";
             int i = 0;
-            object v = ParseValue(json, ref i);
-            SkipWs(json, ref i);
-            if (i != json.Length) throw new FormatException("json: trailing text at " + i);
-            return v;
+            try
+            {
+                object v = ParseValue(json, ref i);
+                SkipWs(json, ref i);
+                if (i != json.Length) throw new FormatException("json: trailing text at " + i);
+                return v;
+            }
+            catch (FormatException) { return null; }
         }
 
         public static Dictionary<string, object> AsObj(object o) { return o as Dictionary<string, object>; }

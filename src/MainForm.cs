@@ -386,6 +386,7 @@ namespace IxdeVio
             if (busy) return;
             L10n.Current = L10n.IsEn ? "tc" : "en";
             cfg.Language = L10n.Current;
+            cfg.GatePort = L10n.IsEn ? 1976 : 1978;
             try { cfg.Save(cfgPath); } catch (Exception ex) { log.Say("WARN 無法儲存 launcher.json: " + ex.Message); }
             ApplyTexts();
             if (rail != null) rail.RefreshLanguage();

@@ -89,106 +89,24 @@ namespace IxdeVio
         }
 
         /// <summary>
-        /// Draws the icon stored under key in VipIconAssets, pixel-aligned; keys without stored
-        /// art get a plain drawn glyph (crystal, gift, shield, crown, sword; any other key a
-        /// crystal).
+        /// Draws the icon stored under key in VipIconAssets, pixel-aligned; a key without stored
+        /// art draws nothing.
         /// </summary>
         public static void DrawIconCrisp(Graphics g, string key, Rectangle r)
         {
-            if (r.Width <= 0 || r.Height <= 0) return;
+            Image img = VipIconAssets.GetByKey(key);
+            if (img == null || r.Width <= 0 || r.Height <= 0) return;
             GraphicsState st = g.Save();
             try
             {
-                Image img = VipIconAssets.GetByKey(key);
-                if (img != null)
-                {
-                    // Whole-number scale factors use nearest-neighbour so pixel art stays sharp;
-                    // other sizes are smoothed.
-                    bool whole = img.Width > 0 && img.Height > 0 && r.Width % img.Width == 0 && r.Height % img.Height == 0;
-                    g.InterpolationMode = whole ? InterpolationMode.NearestNeighbor : InterpolationMode.HighQualityBicubic;
-                    g.PixelOffsetMode = PixelOffsetMode.Half;
-                    g.DrawImage(img, r);
-                    return;
-                }
-                g.SmoothingMode = SmoothingMode.AntiAlias;
-                g.PixelOffsetMode = PixelOffsetMode.HighQuality;
-                DrawGlyph(g, key ?? "", r);
+                // Whole-number scale factors use nearest-neighbour so pixel art stays sharp;
+                // other sizes are smoothed.
+                bool whole = img.Width > 0 && img.Height > 0 && r.Width % img.Width == 0 && r.Height % img.Height == 0;
+                g.InterpolationMode = whole ? InterpolationMode.NearestNeighbor : InterpolationMode.HighQualityBicubic;
+                g.PixelOffsetMode = PixelOffsetMode.Half;
+                g.DrawImage(img, r);
             }
             finally { g.Restore(st); }
-        }
-
-        static void DrawGlyph(Graphics g, string key, Rectangle r)
-        {
-            UiTheme th = UiTheme.Current;
-            // Glyphs are drawn in a centred square so they keep their proportions.
-            int s = Math.Min(r.Width, r.Height);
-            float x = r.X + (r.Width - s) / 2f, y = r.Y + (r.Height - s) / 2f;
-            Func<float, float, PointF> P = (u, v) => new PointF(x + u * s, y + v * s);
-            using (Pen pen = new Pen(th.AccentGlow, Math.Max(1.2f, s / 14f)))
-            using (SolidBrush fill = new SolidBrush(Color.FromArgb(90, th.Accent)))
-            {
-                pen.LineJoin = LineJoin.Round;
-                pen.StartCap = LineCap.Round;
-                pen.EndCap = LineCap.Round;
-                switch (key)
-                {
-                    case "gift":
-                    {
-                        RectangleF box = new RectangleF(x + s * 0.14f, y + s * 0.42f, s * 0.72f, s * 0.46f);
-                        RectangleF lid = new RectangleF(x + s * 0.08f, y + s * 0.28f, s * 0.84f, s * 0.14f);
-                        g.FillRectangle(fill, box);
-                        g.DrawRectangle(pen, box.X, box.Y, box.Width, box.Height);
-                        g.DrawRectangle(pen, lid.X, lid.Y, lid.Width, lid.Height);
-                        g.DrawLine(pen, P(0.5f, 0.28f), P(0.5f, 0.88f));
-                        g.DrawBezier(pen, P(0.5f, 0.28f), P(0.3f, 0.05f), P(0.15f, 0.22f), P(0.5f, 0.28f));
-                        g.DrawBezier(pen, P(0.5f, 0.28f), P(0.7f, 0.05f), P(0.85f, 0.22f), P(0.5f, 0.28f));
-                        break;
-                    }
-                    case "shield":
-                    {
-                        using (GraphicsPath p = new GraphicsPath())
-                        {
-                            p.AddLine(P(0.5f, 0.1f), P(0.85f, 0.22f));
-                            p.AddBezier(P(0.85f, 0.22f), P(0.85f, 0.6f), P(0.7f, 0.78f), P(0.5f, 0.9f));
-                            p.AddBezier(P(0.5f, 0.9f), P(0.3f, 0.78f), P(0.15f, 0.6f), P(0.15f, 0.22f));
-                            p.CloseFigure();
-                            g.FillPath(fill, p);
-                            g.DrawPath(pen, p);
-                        }
-                        g.DrawLine(pen, P(0.5f, 0.24f), P(0.5f, 0.76f));
-                        break;
-                    }
-                    case "crown":
-                    {
-                        PointF[] crown = {
-                            P(0.12f, 0.76f), P(0.12f, 0.32f), P(0.32f, 0.52f), P(0.5f, 0.22f),
-                            P(0.68f, 0.52f), P(0.88f, 0.32f), P(0.88f, 0.76f) };
-                        g.FillPolygon(fill, crown);
-                        g.DrawPolygon(pen, crown);
-                        g.DrawLine(pen, P(0.12f, 0.86f), P(0.88f, 0.86f));
-                        break;
-                    }
-                    case "sword":
-                    {
-                        PointF[] blade = { P(0.78f, 0.12f), P(0.88f, 0.12f), P(0.88f, 0.22f), P(0.38f, 0.72f), P(0.28f, 0.62f) };
-                        g.FillPolygon(fill, blade);
-                        g.DrawPolygon(pen, blade);
-                        g.DrawLine(pen, P(0.2f, 0.56f), P(0.44f, 0.8f));
-                        g.DrawLine(pen, P(0.32f, 0.68f), P(0.14f, 0.86f));
-                        break;
-                    }
-                    default:
-                    {
-                        PointF[] gem = { P(0.3f, 0.18f), P(0.7f, 0.18f), P(0.9f, 0.4f), P(0.5f, 0.88f), P(0.1f, 0.4f) };
-                        g.FillPolygon(fill, gem);
-                        g.DrawPolygon(pen, gem);
-                        g.DrawLine(pen, P(0.1f, 0.4f), P(0.9f, 0.4f));
-                        g.DrawLine(pen, P(0.38f, 0.4f), P(0.5f, 0.88f));
-                        g.DrawLine(pen, P(0.62f, 0.4f), P(0.5f, 0.88f));
-                        break;
-                    }
-                }
-            }
         }
     }
 }

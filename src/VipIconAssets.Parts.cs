@@ -5,15 +5,18 @@ using System.Globalization;
 namespace IxdeVio
 {
     /// <summary>
-    /// Packed data for VipIconAssets. The icon art is not available, so a single blank 1x1
-    /// transparent PNG stands in under the key "blank" and every catalog id maps to it.
+    /// Packed data for VipIconAssets. The icon art is not available, so a blank 1x1 transparent
+    /// PNG stands in under the key "blank", which every catalog id maps to, and under the top-up
+    /// tier keys (TopupGiftCatalog).
     /// Picture parts: "key:base64;" entries. Key parts: "key:id,id,...;" entries. The parts of
     /// one table are joined in order before parsing, so an entry may run across two parts.
     /// </summary>
     public static partial class VipIconAssets
     {
-        private const string SKILL_B64_PART_A = "blank:iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAAC0lEQVR42mNgAAIAAAUAAen63NgAAAAASUVORK5CYII=;";
-        private const string SKILL_B64_PART_B = "";
+        private const string BLANK_PNG = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAAC0lEQVR42mNgAAIAAAUAAen63NgAAAAASUVORK5CYII=";
+        private const string SKILL_B64_PART_A = "blank:" + BLANK_PNG + ";";
+        private const string SKILL_B64_PART_B = "crystal:" + BLANK_PNG + ";gift:" + BLANK_PNG + ";shield:" + BLANK_PNG +
+            ";crown:" + BLANK_PNG + ";sword:" + BLANK_PNG + ";";
         private const string ITEM_B64_PART_A = "";
         private const string ITEM_B64_PART_B = "";
 

@@ -211,7 +211,7 @@ namespace IxdeVio.Stubs
             {
                 string text;
                 using (StreamReader sr = new StreamReader(req.InputStream, Encoding.UTF8)) text = sr.ReadToEnd();
-                try { body = JsonMini.AsObj(JsonMini.Parse(text.Length == 0 ? "{}" : text)); } catch (FormatException) { }
+                body = JsonMini.AsObj(JsonMini.Parse(text.Length == 0 ? "{}" : text));
                 if (body == null) { SendJson(resp, 400, Error("bad_request", "body must be a JSON object")); return; }
             }
 

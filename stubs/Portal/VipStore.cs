@@ -61,7 +61,7 @@ namespace IxdeVio.Stubs
             c["fairy_food_pct"] = 50;
             c["fairy_fruit_id"] = 0;
             c["fairy_fruit_auto"] = 0;
-            c["autohunt"] = 0;
+            c["autohunt"] = 0.0;
             c["origin"] = "";
             return c;
         }
@@ -218,7 +218,7 @@ namespace IxdeVio.Stubs
                 if (c.UsedSec >= FreeDailySec)
                 {
                     c.UsedSec = FreeDailySec;
-                    c.Config["autohunt"] = 0;
+                    c.Config["autohunt"] = 0.0;
                 }
             }
         }
@@ -332,7 +332,7 @@ namespace IxdeVio.Stubs
                 }
                 else
                 {
-                    c.Config["autohunt"] = start ? 1 : 0;
+                    c.Config["autohunt"] = start ? 1.0 : 0.0;
                     c.Config["origin"] = origin ?? "";
                 }
                 return OneChar(c);
