@@ -11,7 +11,7 @@
  * found by scanning /proc/[pid]/fd for "socket:[inode]" (0 when not found, e.g.
  * TIME_WAIT or another user's process).
  *
- * Only AF_INET with TCP_TABLE_OWNER_PID_LISTENER / _CONNECTIONS / _ALL is supported.
+ * Only AF_INET with TCP_TABLE_OWNER_PID_ALL, unsorted, is supported.
  * When the buffer is missing or too small, *size gets the needed size plus room for
  * a few more rows (so a table that grows a little between two calls still fits) and
  * the result is ERROR_INSUFFICIENT_BUFFER.
@@ -28,10 +28,7 @@
 #define ERROR_INVALID_PARAMETER 87
 #define ERROR_INSUFFICIENT_BUFFER 122
 #define AF_INET_WIN 2
-#define TCP_TABLE_OWNER_PID_LISTENER 3
-#define TCP_TABLE_OWNER_PID_CONNECTIONS 4
 #define TCP_TABLE_OWNER_PID_ALL 5
-#define MIB_TCP_STATE_LISTEN 2
 #define SLACK_ROWS 32
 
 typedef struct {
@@ -67,18 +64,8 @@ static int by_inode(const void *a, const void *b)
     return x < y ? -1 : x > y;
 }
 
-static int by_endpoints(const void *a, const void *b)
-{
-    const ROW *x = &((const ENTRY *)a)->row, *y = &((const ENTRY *)b)->row;
-    uint32_t kx[4] = { ntohl(x->local_addr), ntohs((uint16_t)x->local_port), ntohl(x->remote_addr), ntohs((uint16_t)x->remote_port) };
-    uint32_t ky[4] = { ntohl(y->local_addr), ntohs((uint16_t)y->local_port), ntohl(y->remote_addr), ntohs((uint16_t)y->remote_port) };
-    for (int i = 0; i < 4; i++)
-        if (kx[i] != ky[i]) return kx[i] < ky[i] ? -1 : 1;
-    return 0;
-}
-
 /* Reads /proc/net/tcp; returns the number of entries (array in *out, caller frees). */
-static int read_table(int table_class, ENTRY **out)
+static int read_table(ENTRY **out)
 {
     *out = NULL;
     FILE *f = fopen("/proc/net/tcp", "r");
@@ -95,8 +82,6 @@ static int read_table(int table_class, ENTRY **out)
                    &la, &lp, &ra, &rp, &st, &inode) != 6)
             continue;
         uint32_t state = mib_state((int)st);
-        if (table_class == TCP_TABLE_OWNER_PID_LISTENER && state != MIB_TCP_STATE_LISTEN) continue;
-        if (table_class == TCP_TABLE_OWNER_PID_CONNECTIONS && state == MIB_TCP_STATE_LISTEN) continue;
         if (n == cap) {
             cap = cap ? cap * 2 : 64;
             ENTRY *g = realloc(e, cap * sizeof *e);
@@ -156,12 +141,11 @@ uint32_t GetExtendedTcpTable(void *buf, uint32_t *size, int order, uint32_t af,
                              int table_class, uint32_t reserved)
 {
     (void)reserved;
-    if (!size || af != AF_INET_WIN ||
-        table_class < TCP_TABLE_OWNER_PID_LISTENER || table_class > TCP_TABLE_OWNER_PID_ALL)
+    if (!size || order || af != AF_INET_WIN || table_class != TCP_TABLE_OWNER_PID_ALL)
         return ERROR_INVALID_PARAMETER;
 
     ENTRY *e;
-    int n = read_table(table_class, &e);
+    int n = read_table(&e);
     uint32_t need = 4 + (uint32_t)n * sizeof(ROW);
     if (!buf || *size < need) {
         free(e);
@@ -169,7 +153,6 @@ uint32_t GetExtendedTcpTable(void *buf, uint32_t *size, int order, uint32_t af,
         return ERROR_INSUFFICIENT_BUFFER;
     }
     find_pids(e, n);
-    if (order) qsort(e, n, sizeof *e, by_endpoints);
 
     uint32_t count = (uint32_t)n;
     memcpy(buf, &count, 4);

@@ -68,7 +68,6 @@ EXPORT int GetClassNameW(HWND h, WCHAR *buf, int max) { (void)h; return empty_te
 
 EXPORT HWND GetForegroundWindow(void) { return 0; }
 EXPORT HWND GetWindow(HWND h, uint32_t cmd) { (void)h; (void)cmd; return 0; }
-EXPORT HWND FindWindowA(const char *cls, const char *title) { (void)cls; (void)title; return 0; }
 
 /* Hot keys: a registration is the pair (hwnd, id); registering it twice fails. */
 #define MAX_HOTKEYS 64
@@ -110,16 +109,12 @@ EXPORT BOOL UnregisterHotKey(HWND h, int id)
 }
 
 /* Messages: there is no window to receive them. */
-EXPORT LRESULT SendMessage(HWND h, int msg, WPARAM w, LPARAM l) { (void)h; (void)msg; (void)w; (void)l; return 0; }
-
 EXPORT LRESULT SendMessageTimeout(HWND h, int msg, WPARAM w, void *l, uint32_t flags, uint32_t timeout, intptr_t *result)
 {
     (void)h; (void)msg; (void)w; (void)l; (void)flags; (void)timeout;
     if (result) *result = 0;
     return 0; /* failed (no such window / timed out) */
 }
-
-EXPORT BOOL PostMessage(HWND h, int msg, WPARAM w, LPARAM l) { (void)h; (void)msg; (void)w; (void)l; return FALSE; }
 
 /* The message filter always accepts the change. */
 EXPORT BOOL ChangeWindowMessageFilterEx(HWND h, uint32_t msg, uint32_t action, void *change)
