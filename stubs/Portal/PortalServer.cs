@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 
@@ -18,7 +17,7 @@ namespace IxdeVio.Stubs
         readonly string root;
         readonly VipStore vip;
         HttpListener listener;
-        int port;
+        readonly int port;
 
         public PortalServer(string root, int port)
         {
@@ -27,19 +26,10 @@ namespace IxdeVio.Stubs
             vip = new VipStore(Path.Combine(this.root, "vip_data.json"));
         }
 
-        public int Port { get { return port; } }
         public string BaseUrl { get { return "http://127.0.0.1:" + port.ToString(CultureInfo.InvariantCulture); } }
 
         public void Start()
         {
-            vip.EnsureLoaded();
-            if (port == 0)
-            {
-                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-            }
             listener = new HttpListener();
             listener.Prefixes.Add(BaseUrl + "/");
             listener.Start();
@@ -102,7 +92,7 @@ namespace IxdeVio.Stubs
         {
             HttpListenerRequest req = ctx.Request;
             HttpListenerResponse resp = ctx.Response;
-            if (req.HttpMethod != "GET" && req.HttpMethod != "HEAD") { SendText(resp, 405, "method not allowed"); return; }
+            if (req.HttpMethod != "GET") { SendText(resp, 405, "method not allowed"); return; }
             string file = MapPath(path);
             // The account data (with passwords) is read by the server, never served.
             if (file != null && string.Equals(Path.GetFileName(file), "vip_data.json", StringComparison.OrdinalIgnoreCase)) file = null;
@@ -114,7 +104,7 @@ namespace IxdeVio.Stubs
                 long start = 0, end = size - 1;
                 bool partial = false;
                 string range = req.Headers["Range"];
-                if (range != null && ParseRange(range, size, out start, out end))
+                if (range != null && ParseRange(range, out start))
                 {
                     if (start >= size)
                     {
@@ -124,7 +114,6 @@ namespace IxdeVio.Stubs
                     }
                     partial = true;
                 }
-                else { start = 0; end = size - 1; }
 
                 long len = end - start + 1;
                 resp.StatusCode = partial ? 206 : 200;
@@ -134,7 +123,6 @@ namespace IxdeVio.Stubs
                     resp.AddHeader("Content-Range", "bytes " + start.ToString(CultureInfo.InvariantCulture) + "-" +
                         end.ToString(CultureInfo.InvariantCulture) + "/" + size.ToString(CultureInfo.InvariantCulture));
                 resp.ContentLength64 = len;
-                if (req.HttpMethod == "HEAD") return;
                 fs.Seek(start, SeekOrigin.Begin);
                 byte[] buf = new byte[64 * 1024];
                 Stream o = resp.OutputStream;
@@ -161,34 +149,17 @@ namespace IxdeVio.Stubs
         }
 
         /// <summary>
-        /// Reads "bytes=N-", "bytes=N-M" or "bytes=-K". False (serve the whole file) for anything
-        /// else, including several ranges. A start at or past the size is returned for a 416.
+        /// Reads "bytes=N-", the only form Engine sends (to resume). False (serve the whole file) for
+        /// anything else. A start at or past the size is returned for a 416.
         /// </summary>
-        static bool ParseRange(string h, long size, out long start, out long end)
+        static bool ParseRange(string h, out long start)
         {
-            start = 0; end = size - 1;
+            start = 0;
             h = h.Trim();
             if (!h.StartsWith("bytes=", StringComparison.OrdinalIgnoreCase)) return false;
             string spec = h.Substring(6).Trim();
-            if (spec.IndexOf(',') >= 0) return false;
-            int dash = spec.IndexOf('-');
-            if (dash < 0) return false;
-            string a = spec.Substring(0, dash).Trim(), b = spec.Substring(dash + 1).Trim();
-            long x, y;
-            if (a.Length == 0)
-            {
-                if (!long.TryParse(b, NumberStyles.None, CultureInfo.InvariantCulture, out y) || y <= 0) return false;
-                start = Math.Max(0, size - y);
-                return true;
-            }
-            if (!long.TryParse(a, NumberStyles.None, CultureInfo.InvariantCulture, out x)) return false;
-            start = x;
-            if (b.Length > 0)
-            {
-                if (!long.TryParse(b, NumberStyles.None, CultureInfo.InvariantCulture, out y) || y < x) return false;
-                end = Math.Min(y, size - 1);
-            }
-            return true;
+            if (!spec.EndsWith("-", StringComparison.Ordinal)) return false;
+            return long.TryParse(spec.Substring(0, spec.Length - 1).Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out start);
         }
 
         static string ContentType(string file)

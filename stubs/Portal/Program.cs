@@ -1,5 +1,5 @@
 // Stand-in for the game portal, used to run and test the launcher: command line.
-//   Portal.exe --root DIR [--port 8787] [--gate-port 1978] [--no-gate]
+//   Portal.exe --root DIR [--port 8787]
 //   Portal.exe --gate-only [--gate-port 1978]
 //   Portal.exe --layout DIR [--port 8787] [--game-exe PATH] [--launcher PATH]
 using System;
@@ -13,7 +13,7 @@ namespace IxdeVio.Stubs
     internal static class Program
     {
         const string Usage =
-            "usage: Portal.exe --root DIR [--port 8787] [--gate-port 1978] [--no-gate]\n" +
+            "usage: Portal.exe --root DIR [--port 8787]\n" +
             "       Portal.exe --gate-only [--gate-port 1978]\n" +
             "       Portal.exe --layout DIR [--port 8787] [--game-exe PATH] [--launcher PATH]";
 
@@ -23,7 +23,7 @@ namespace IxdeVio.Stubs
             for (int i = 0; i < args.Length; i++)
             {
                 string a = args[i];
-                bool flag = a == "--no-gate" || a == "--gate-only";
+                bool flag = a == "--gate-only";
                 if (!a.StartsWith("--", StringComparison.Ordinal) || (!flag && i + 1 >= args.Length))
                 {
                     Console.Error.WriteLine(Usage);
@@ -62,12 +62,6 @@ namespace IxdeVio.Stubs
                 PortalServer server = new PortalServer(dir, port);
                 server.Start();
                 Console.WriteLine("portal " + server.BaseUrl + " root=" + dir);
-                if (!opt.ContainsKey("--no-gate"))
-                {
-                    GateListener gate = new GateListener(gatePort);
-                    gate.Start();
-                    Console.WriteLine("gate 127.0.0.1:" + gate.Port.ToString(CultureInfo.InvariantCulture));
-                }
                 // Runs until the process is killed (SIGTERM / SIGINT); stdin is not read.
                 Thread.Sleep(Timeout.Infinite);
                 return 0;

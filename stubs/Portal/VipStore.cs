@@ -31,8 +31,6 @@ namespace IxdeVio.Stubs
         readonly Dictionary<string, string> passwords = new Dictionary<string, string>(StringComparer.Ordinal);
         readonly Dictionary<string, List<VipChar>> charsByUser = new Dictionary<string, List<VipChar>>(StringComparer.Ordinal);
         readonly Dictionary<int, VipChar> charsById = new Dictionary<int, VipChar>();
-        readonly string dataPath;
-        bool loaded;
         public int FreeDailySec = 3600;
         public const int TokenLifetimeSec = 3600;
 
@@ -66,21 +64,8 @@ namespace IxdeVio.Stubs
             return c;
         }
 
-        public VipStore(string dataPath) { this.dataPath = dataPath; }
-
-        /// <summary>
-        /// Reads vip_data.json once: at Start, or, when it did not exist yet (a test that starts
-        /// the server to learn its port and lays out the folder afterwards), at first use.
-        /// </summary>
-        public void EnsureLoaded()
-        {
-            lock (sync)
-            {
-                if (loaded || !File.Exists(dataPath)) return;
-                loaded = true;
-                Load(dataPath);
-            }
-        }
+        /// <summary>Reads vip_data.json, which the layout writes before the server starts.</summary>
+        public VipStore(string dataPath) { Load(dataPath); }
 
         void Load(string path)
         {
@@ -108,8 +93,6 @@ namespace IxdeVio.Stubs
                     ch.Job = JsonMini.Str(c, "job", "");
                     ch.Map = JsonMini.Str(c, "map", "");
                     ch.Online = JsonMini.Bool(c, "online", false);
-                    // Optional: free-tier seconds already used today, so a run can start near the limit.
-                    ch.UsedSec = JsonMini.Num(c, "free_used_sec", 0);
                     list.Add(ch);
                     charsById[ch.Id] = ch;
                 }
@@ -119,7 +102,6 @@ namespace IxdeVio.Stubs
         public bool CheckPassword(string user, string pass)
         {
             string want;
-            EnsureLoaded();
             lock (sync) return user != null && pass != null && passwords.TryGetValue(user, out want) && want == pass;
         }
 
@@ -181,15 +163,8 @@ namespace IxdeVio.Stubs
             lock (sync) return charsById.TryGetValue(id, out c) ? c : null;
         }
 
-        public List<VipChar> CharsOf(string user)
-        {
-            List<VipChar> l;
-            lock (sync) return charsByUser.TryGetValue(user, out l) ? new List<VipChar>(l) : new List<VipChar>();
-        }
-
         public void SetVip(int charId, bool isVip)
         {
-            EnsureLoaded();
             lock (sync)
             {
                 VipChar c;
