@@ -3,7 +3,6 @@
 // sample launcher.json) and republishes it after a client file changes.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
@@ -49,7 +48,6 @@ namespace IxdeVio.Stubs
                 e["b"] = (int)f[1];
                 fileList.Add(e);
             }
-            if (gameExePath != null) MakeExecutable(Path.Combine(client, "system", "Game.exe"));
 
             // English overlay: served under client/lang_en/, listed in lang_en/manifest_en.json.
             WriteBytes(Path.Combine(client, "lang_en", "readme.txt"), Utf8.GetBytes(Repeat("Game readme: this is a test game client file.\r\n", 40)));
@@ -95,7 +93,7 @@ namespace IxdeVio.Stubs
             langPacks["en"] = langEn;
             man["langPacks"] = langPacks;
             WriteBytes(Path.Combine(client, "manifest.json"), Utf8.GetBytes(JsonMini.Write(man)));
-            Publish(root, false);
+            Publish(root);
 
             WriteBytes(Path.Combine(client, "announcement.json"), Utf8.GetBytes(JsonMini.Write(Announcement())));
             WriteBytes(Path.Combine(root, "vip_data.json"), Utf8.GetBytes(JsonMini.Write(VipData())));
@@ -108,15 +106,15 @@ namespace IxdeVio.Stubs
 
         /// <summary>
         /// Republishes root/client: recomputes size and md5 of every manifest file from disk (an
-        /// entry whose file is gone is dropped), rebuilds the part zips, parts[] and parts.json,
-        /// refreshes the launcher entries and the English overlay pin, and bumps "version".
+        /// entry whose file is gone is dropped), rebuilds the part zips and parts[], and refreshes
+        /// the launcher entries and the English overlay pin.
         /// </summary>
         public static void Rehash(string root)
         {
-            Publish(root, true);
+            Publish(root);
         }
 
-        static void Publish(string root, bool bump)
+        static void Publish(string root)
         {
             string client = Path.Combine(root, "client");
             string manPath = Path.Combine(client, "manifest.json");
@@ -167,9 +165,6 @@ namespace IxdeVio.Stubs
                 pe["size"] = (long)zip.Length;
                 pe["md5"] = Md5(zip);
             }
-            Dictionary<string, object> pj = new Dictionary<string, object>();
-            pj["version"] = "";
-            pj["parts"] = parts;
 
             foreach (string key in new string[] { "launcher", "launcherEn" })
             {
@@ -178,10 +173,7 @@ namespace IxdeVio.Stubs
                 string full = Path.Combine(client, JsonMini.Str(le, "p", "").Replace('/', Path.DirectorySeparatorChar));
                 if (!File.Exists(full)) continue;
                 byte[] data = File.ReadAllBytes(full);
-                string md5 = Md5(data);
-                // A changed launcher file is a new launcher version.
-                if (bump && JsonMini.Str(le, "md5", "") != md5) le["version"] = Bump(JsonMini.Str(le, "version", "1.0.0"));
-                le["md5"] = md5;
+                le["md5"] = Md5(data);
                 le["sha256"] = Sha256(data);
                 le["s"] = (long)data.Length;
             }
@@ -208,9 +200,6 @@ namespace IxdeVio.Stubs
                 en["manifestSha256"] = Sha256(enBytes);
             }
 
-            if (bump) man["version"] = Bump(JsonMini.Str(man, "version", "1.0.0"));
-            pj["version"] = JsonMini.Str(man, "version", "");
-            WriteBytes(Path.Combine(client, "parts.json"), Utf8.GetBytes(JsonMini.Write(pj)));
             WriteBytes(manPath, Utf8.GetBytes(JsonMini.Write(man)));
         }
 
@@ -335,11 +324,7 @@ namespace IxdeVio.Stubs
                 "<!DOCTYPE html>\n" +
                 "<!-- Stand-in for the game portal, used to run and test the launcher. -->\n" +
                 "<html><head><meta charset=\"utf-8\"><title>" + title + "</title></head>\n" +
-                "<body>\n<h1>" + title + "</h1>\n<p>" + text + "</p>\n<p id=\"who\">not signed in</p>\n" +
-                "<script>\n" +
-                "var m = (location.search + '&' + location.hash.replace(/^#/, '&')).match(/[?&](midevan_token|token)=([^&]+)/);\n" +
-                "if (m) document.getElementById('who').textContent = 'signed in';\n" +
-                "</script>\n</body></html>\n";
+                "<body>\n<h1>" + title + "</h1>\n<p>" + text + "</p>\n</body></html>\n";
             WriteBytes(Path.Combine(root, name), Utf8.GetBytes(html));
         }
 
@@ -364,18 +349,6 @@ namespace IxdeVio.Stubs
             return sb.ToString();
         }
 
-        static string Bump(string version)
-        {
-            string[] parts = version.Split('.');
-            int n;
-            if (int.TryParse(parts[parts.Length - 1], NumberStyles.None, CultureInfo.InvariantCulture, out n))
-            {
-                parts[parts.Length - 1] = (n + 1).ToString(CultureInfo.InvariantCulture);
-                return string.Join(".", parts);
-            }
-            return version + ".1";
-        }
-
         static void WriteBytes(string path, byte[] data)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
@@ -388,13 +361,6 @@ namespace IxdeVio.Stubs
         {
             if (File.Exists(path)) File.Delete(path);
             File.Move(tmp, path);
-        }
-
-        static void MakeExecutable(string path)
-        {
-            if (Path.DirectorySeparatorChar == '\\') return;
-            using (Process p = Process.Start(new ProcessStartInfo("chmod", "+x \"" + path + "\"") { UseShellExecute = false }))
-                p.WaitForExit();
         }
 
         static string Md5(byte[] data)
