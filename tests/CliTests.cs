@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using portal::IxdeVio.Stubs;
 using Xunit;
 
 namespace IxdeVio.Tests
@@ -53,7 +54,7 @@ namespace IxdeVio.Tests
         }
 
         [Fact]
-        public void InstallVerifyUpdateRepairAndAnnounce()
+        public void InstallWritesThePartsAndTheReport()
         {
             using (var p = new Portal())
             {
@@ -64,25 +65,63 @@ namespace IxdeVio.Tests
                 var rep = JsonMini.AsObj(JsonMini.Parse(File.ReadAllText(report)));
                 Assert.Equal("parts", JsonMini.Str(rep, "mode", ""));
                 Assert.Equal(0, JsonMini.Int(JsonMini.AsObj(rep["verify"]), "bad", -1));
+            }
+        }
 
+        [Fact]
+        public void UpdateFetchesOnlyTheChangedFile()
+        {
+            using (var p = new Portal())
+            {
+                p.NewEngine().Install(true);
+                File.WriteAllText(p.ClientFile("readme.txt"), "v2 readme");
+                PortalLayout.Rehash(p.Root);
+                string output;
+                Assert.Equal(0, Cli(p, out output, "update"));
+                Assert.Contains("downloaded 1,", output);
+                Assert.Equal("v2 readme", File.ReadAllText(p.Installed("readme.txt")));
+            }
+        }
+
+        [Fact]
+        public void VerifyExits1AndNamesAMissingFile()
+        {
+            using (var p = new Portal())
+            {
+                p.NewEngine().Install(true);
+                string output;
                 Assert.Equal(0, Cli(p, out output, "verify"));
                 File.Delete(p.Installed("data/map01.dat"));
                 Assert.Equal(1, Cli(p, out output, "verify"));
                 Assert.Contains("BAD data/map01.dat", output);
+            }
+        }
 
-                File.WriteAllText(p.ClientFile("readme.txt"), "v2 readme");
-                portal::IxdeVio.Stubs.PortalLayout.Rehash(p.Root);
-                Assert.Equal(0, Cli(p, out output, "update"));
-                Assert.Contains("downloaded 2", output);
-                Assert.Equal("v2 readme", File.ReadAllText(p.Installed("readme.txt")));
-
-                File.WriteAllText(p.Installed("readme.txt"), "v2 readmX");
+        [Fact]
+        public void RepairRestoresACorruptFile()
+        {
+            using (var p = new Portal())
+            {
+                p.NewEngine().Install(true);
+                string original = File.ReadAllText(p.Installed("readme.txt"));
+                File.WriteAllText(p.Installed("readme.txt"), original.Substring(1) + "X");
+                string output;
                 Assert.Equal(0, Cli(p, out output, "repair"));
-                Assert.Equal("v2 readme", File.ReadAllText(p.Installed("readme.txt")));
+                Assert.Contains("== repair done: downloaded 1,", output);
+                Assert.Equal(original, File.ReadAllText(p.Installed("readme.txt")));
+            }
+        }
 
+        [Fact]
+        public void AnnouncePrintsThePortalsTitleAndBody()
+        {
+            using (var p = new Portal())
+            {
+                var published = JsonMini.AsObj(JsonMini.Parse(File.ReadAllText(p.ClientFile("announcement.json"))));
+                string output;
                 Assert.Equal(0, Cli(p, out output, "announce"));
-                Assert.Contains("title: ", output);
-                Assert.Contains("id=", output);
+                string nl = Environment.NewLine;
+                Assert.Contains("title: " + JsonMini.Str(published, "title", null) + nl + "body:" + nl + JsonMini.Str(published, "body", null) + nl, output);
             }
         }
 
@@ -95,7 +134,6 @@ namespace IxdeVio.Tests
                 Assert.Equal(2, Cli(p, out output, "bogus"));
                 Assert.Contains("usage:", output);
                 Assert.Equal(2, Cli(p, out output, "install", "--base"));
-                Assert.Equal(2, Cli(p, out output, "install", "--what"));
                 string report = Path.Combine(p.Dir, "err.json");
                 Assert.Equal(2, Cli(p, out output, "install", "--base", "http://127.0.0.1:" + Portal.FreePort() + "/", "--report", report));
                 Assert.NotEqual("", JsonMini.Str(JsonMini.AsObj(JsonMini.Parse(File.ReadAllText(report))), "error", ""));

@@ -2,6 +2,7 @@ extern alias portal;
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
 using portal::IxdeVio.Stubs;
 using Xunit;
@@ -48,23 +49,6 @@ namespace IxdeVio.Tests
         }
 
         [Fact]
-        public void UpdateFetchesOnlyTheChangedFile()
-        {
-            using (var p = new Portal())
-            {
-                Engine eng = p.NewEngine();
-                eng.Install(false);
-                Publish(p, Changed, "new map content");
-
-                SyncResult r = eng.Install(false);
-                Assert.Equal("files", r.Mode);
-                Assert.Equal(1, r.Downloaded);
-                Assert.Equal(r.FileCount - 1, r.UpToDate);
-                Assert.Equal("new map content", File.ReadAllText(p.Installed(Changed)));
-            }
-        }
-
-        [Fact]
         public void UpdateResumesAPartialDownload()
         {
             using (var p = new Portal())
@@ -94,32 +78,6 @@ namespace IxdeVio.Tests
         }
 
         [Fact]
-        public void RepairRefetchesACorruptFileAndVerifyReportsAMissingOne()
-        {
-            using (var p = new Portal())
-            {
-                Engine eng = p.NewEngine();
-                eng.Install(false);
-                byte[] orig = File.ReadAllBytes(p.Installed(Changed));
-                byte[] bad = (byte[])orig.Clone();
-                bad[0] ^= 0xFF;
-                File.WriteAllBytes(p.Installed(Changed), bad);
-
-                SyncResult r = eng.Repair();
-                Assert.Equal("repair", r.Mode);
-                Assert.Equal(1, r.Downloaded);
-                Assert.Equal(0, r.Verify.Bad);
-                Assert.Equal(orig, File.ReadAllBytes(p.Installed(Changed)));
-
-                File.Delete(p.Installed(Changed));
-                VerifyResult v = eng.Verify(eng.LoadManifest());
-                Assert.Equal(1, v.Bad);
-                Assert.Equal(new[] { Changed }, v.Problems.ToArray());
-                Assert.Equal(1, v.ByState["missing"]);
-            }
-        }
-
-        [Fact]
         public void FailuresSurfaceAsErrors()
         {
             using (var p = new Portal())
@@ -136,7 +94,7 @@ namespace IxdeVio.Tests
                 Assert.Throws<FetchException>(() => eng.Fetch(Engine.UrlFor(p.ClientUrl, "nope.bin"), tmp, -1, "", false, null));
                 // No server at all: the manifest cannot be read.
                 eng.Cfg.BaseUrl = "http://127.0.0.1:" + Portal.FreePort() + "/client/";
-                Assert.ThrowsAny<Exception>(() => eng.Install(false));
+                Assert.Throws<WebException>(() => eng.Install(false));
             }
         }
 

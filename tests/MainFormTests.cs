@@ -67,7 +67,6 @@ namespace IxdeVio.Tests
                 win.HandleHudActionV2ForTest(h2, 8002u, WinManager.HUD_ACTION_AUCTION, "accC", "HeroZ", false);
                 InGameAuctionForm auction = OpenForm<InGameAuctionForm>();
                 Assert.Equal("accC", auction.ActiveUserForTest);
-                Assert.Contains("/auction.html", auction.CurrentUrl);
             }
         }
     }

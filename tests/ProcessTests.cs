@@ -48,26 +48,6 @@ namespace IxdeVio.Tests
             }
         }
 
-        /// <summary>Pids of the Mono processes whose command line holds all the given words.</summary>
-        public static int[] Processes(params string[] words)
-        {
-            var found = new System.Collections.Generic.List<int>();
-            foreach (string d in Directory.GetDirectories("/proc"))
-            {
-                int pid;
-                if (!int.TryParse(Path.GetFileName(d), out pid)) continue;
-                string cmd;
-                try { cmd = File.ReadAllText(Path.Combine(d, "cmdline")).Replace('\0', ' '); } catch (Exception) { continue; }
-                if (words.All(w => cmd.Contains(w))) found.Add(pid);
-            }
-            return found.ToArray();
-        }
-
-        static void Kill(int pid)
-        {
-            try { using (Process p = Process.GetProcessById(pid)) { p.Kill(); p.WaitForExit(5000); } } catch (Exception) { }
-        }
-
         [Fact]
         public void SelfUpdateHandsToTheWorkerWhichSwapsAndRestarts()
         {
@@ -88,13 +68,13 @@ namespace IxdeVio.Tests
                         Assert.Equal(0, code);
                         Assert.Contains("applied", output);
                         DateTime until = DateTime.UtcNow.AddSeconds(90);
-                        while (DateTime.UtcNow < until && Processes(exe, SelfUpdate.AppliedArg).Length == 0) Thread.Sleep(200);
-                        Assert.NotEmpty(Processes(exe, SelfUpdate.AppliedArg));
+                        while (DateTime.UtcNow < until && Running.Processes(exe, SelfUpdate.AppliedArg).Length == 0) Thread.Sleep(200);
+                        Assert.NotEmpty(Running.Processes(exe, SelfUpdate.AppliedArg));
                         Assert.Equal(File.ReadAllBytes(next), File.ReadAllBytes(exe));
                     }
                     finally
                     {
-                        foreach (int pid in Processes(exe)) Kill(pid);
+                        Running.KillAll(exe);
                     }
 
                     // The new build matches the manifest: nothing to do.

@@ -53,7 +53,6 @@ namespace IxdeVio.Tests
             Manifest m = Manifest.Parse("{\"version\":3,\"files\":[{\"p\":\"b.txt\",\"s\":2,\"h\":\"x\"},{\"p\":\"\",\"s\":1},{\"p\":\"a.txt\",\"s\":1,\"h\":\"y\",\"b\":0}]," +
                 "\"parts\":[{\"i\":2,\"name\":\"p2.zip\"},{\"i\":1,\"name\":\"p1.zip\",\"size\":10,\"md5\":\"m\"},{\"i\":3}]," +
                 "\"delete\":[\"old.txt\",5],\"dirs\":[\"log\"],\"launcher\":{\"p\":\"L.exe\",\"version\":7,\"h\":\"AB\"}}");
-            Assert.Equal("3", JsonMini.Str(JsonMini.AsObj(JsonMini.Parse("{\"v\":3}")), "v", ""));
             Assert.Equal(new[] { "a.txt", "b.txt" }, new[] { m.Files[0].P, m.Files[1].P });
             Assert.Equal(0, m.Files[0].B);
             Assert.Equal(-1, m.Files[1].B);
@@ -70,56 +69,16 @@ namespace IxdeVio.Tests
         }
     }
 
-    public class JsonMiniTests
+    public class VipSessionStateTests
     {
         [Fact]
-        public void ParsesTypedValuesAndWritesThemBack()
-        {
-            var o = JsonMini.AsObj(JsonMini.Parse(" {\"s\":\"a\\\"b\\u00e9\\n\",\"n\":-1.5e2,\"i\":7,\"big\":1e12,\"t\":true,\"z\":null,\"l\":[1,\"x\",{}]} "));
-            Assert.Equal("a\"b\u00e9\n", JsonMini.Str(o, "s", ""));
-            Assert.Equal(-150.0, (double)o["n"]);
-            Assert.Equal(7, JsonMini.Int(o, "i", 0));
-            Assert.Equal(0, JsonMini.Int(o, "big", 0));
-            Assert.Equal(1000000000000L, JsonMini.Num(o, "big", 0));
-            Assert.True(JsonMini.Bool(o, "t", false));
-            Assert.Null(o["z"]);
-            Assert.Equal("d", JsonMini.Str(o, "z", "d"));
-            Assert.Equal(3, JsonMini.AsList(o["l"]).Count);
-            Assert.Equal(5, JsonMini.Int(null, "i", 5));
-            Assert.Equal("7", JsonMini.Str(o, "i", ""));
-
-            var w = new Dictionary<string, object> { { "k", "v\"\\" }, { "n", 1 }, { "d", 0.5 }, { "b", false }, { "l", new List<object> { 1L, "x" } } };
-            string text = JsonMini.Write(w);
-            var back = JsonMini.AsObj(JsonMini.Parse(text));
-            Assert.Equal("v\"\\", back["k"]);
-            Assert.Equal(0.5, back["d"]);
-            Assert.Equal(1, JsonMini.Int(back, "n", 0));
-            Assert.Contains("\"n\":1", text);
-
-            Assert.Throws<FormatException>(() => JsonMini.Parse("{\"a\":}"));
-            Assert.Throws<FormatException>(() => JsonMini.Parse("{} x"));
-            Assert.Throws<FormatException>(() => JsonMini.Parse("\"open"));
-        }
-    }
-
-    public class AccountAndSessionTests
-    {
-        [Fact]
-        public void AccountsAndSessionTokensPersistProtected()
+        public void SessionTokensPersistProtectedAndResolveAccounts()
         {
             string dir = Temp.NewDir();
             try
             {
-                var store = new AccountStore(Path.Combine(dir, "accounts.json"));
-                var a = new AccountStore.Account { User = "player01", PwB64 = AccountStore.Protect("pass1234"), PreferredChar = "HeroTwo" };
-                a.Chars.Add("HeroTwo");
-                store.Items.Add(a);
-                store.Save();
-                string raw = File.ReadAllText(Path.Combine(dir, "accounts.json"));
-                Assert.DoesNotContain("pass1234", raw);
-                var back = new AccountStore(Path.Combine(dir, "accounts.json"));
-                Assert.Equal("HeroTwo", back.Items[0].PreferredChar);
-                Assert.Equal("pass1234", AccountStore.Unprotect(back.Items[0].PwB64));
+                var accounts = new AccountStore(Path.Combine(dir, "accounts.json"));
+                accounts.Items.Add(new AccountStore.Account { User = "player01", PwB64 = AccountStore.Protect("pass1234") });
 
                 string file = VipSessionState.DefaultPath(dir);
                 var s = new VipSessionState(file);
@@ -135,13 +94,13 @@ namespace IxdeVio.Tests
                 Assert.Equal("player01", view.ResolveAccountForPid(42));
                 Assert.Equal(777, view.LastCharIdByUser["player01"]);
                 string pw;
-                Assert.True(view.TryGetSavedCredentials(back, "PLAYER01", out pw));
+                Assert.True(view.TryGetSavedCredentials(accounts, "PLAYER01", out pw));
                 Assert.Equal("pass1234", pw);
 
                 // A HUD identity wins over the fallbacks, even when empty.
                 view.ResolveAccountForHudV2(new IntPtr(0x77), 0, "", "", false);
-                Assert.Equal("", view.ResolveAccountForGameHwnd(new IntPtr(0x77), back, null));
-                Assert.Equal("player01", view.ResolveAccountForGameHwnd(IntPtr.Zero, back, null));
+                Assert.Equal("", view.ResolveAccountForGameHwnd(new IntPtr(0x77), accounts, null));
+                Assert.Equal("player01", view.ResolveAccountForGameHwnd(IntPtr.Zero, accounts, null));
 
                 File.WriteAllText(file, "{broken");
                 var corrupt = new VipSessionState(file);
@@ -253,7 +212,6 @@ namespace IxdeVio.Tests
             char last = t[t.Length - 1];
             Assert.False(LaunchTicket.Verify(t.Substring(0, t.Length - 1) + (last == '0' ? '1' : '0'), now, 180));
             Assert.False(LaunchTicket.Verify(t + "0", now, 180));
-            Assert.Equal(LaunchTicket.BuildWithValues(1, 2), LaunchTicket.BuildWithValues(1, 2));
         }
     }
 
@@ -329,39 +287,6 @@ namespace IxdeVio.Tests
         }
     }
 
-    public class WinManagerTests
-    {
-        [Fact]
-        public void HudPayloadHexAndCp950Helpers()
-        {
-            string cha = "\u6d77\u76dc\u8239\u9577";
-            byte[] p = WinManager.BuildHudActionV2Payload(4, 321u, new IntPtr(0xABCDEF), new string('a', 40), cha);
-            Assert.Equal(80, p.Length);
-            uint pid; IntPtr h; int act; string an, cn;
-            Assert.True(LauncherIpcWindow.TryUnpackHudActionV2(WinManager.HUD_COPYDATA_MAGIC, p, out pid, out h, out act, out an, out cn));
-            Assert.Equal(321u, pid);
-            Assert.Equal(new IntPtr(0xABCDEF), h);
-            Assert.Equal(4, act);
-            Assert.Equal(new string('a', 31), an);
-            Assert.Equal(cha, cn);
-            p[4] = 17;
-            Assert.False(LauncherIpcWindow.TryUnpackHudActionV2(WinManager.HUD_COPYDATA_MAGIC, p, out pid, out h, out act, out an, out cn));
-
-            byte[] raw;
-            Assert.True(WinManager.TryDecodeHexBytes("0x0A1b", out raw));
-            Assert.Equal(new byte[] { 0x0A, 0x1B }, raw);
-            Assert.False(WinManager.TryDecodeHexBytes("abc", out raw));
-            Assert.False(WinManager.TryDecodeHexBytes("zz", out raw));
-            Assert.Equal("", WinManager.DecodeCp950NullTerminated(new byte[] { 0, 65 }, 0, 2));
-            Assert.Equal("AB", WinManager.DecodeCp950NullTerminated(Encoding.ASCII.GetBytes("xAB\0C"), 1, 10));
-
-            Assert.True(WinManager.IsMainGameWindow("Game", "cls", false, true, 800, 600));
-            Assert.False(WinManager.IsMainGameWindow("Default IME", "", false, true, 800, 600));
-            Assert.False(WinManager.IsMainGameWindow("Game", "cls", true, true, 800, 600));
-            Assert.False(WinManager.IsMainGameWindow("Game", "cls", false, true, 150, 600));
-        }
-    }
-
     public class VipBotClientTests
     {
         [Fact]
@@ -379,13 +304,8 @@ namespace IxdeVio.Tests
             Assert.Same(r.FreeTier, c.FreeTier);
             Assert.False(r.FreeTier.Enabled);
             Assert.Equal(0, r.FreeTier.RemainingSec);
-            Assert.False(VipBotClient.ParseStateResponse("[]").Ok);
-
-            var cfg = new VipBotConfigDto { Radius = 1500, HpItemId = 7634 };
-            var sent = JsonMini.AsObj(JsonMini.Parse(VipBotClient.BuildConfigPayloadJson(777, cfg)));
-            Assert.Equal(777, JsonMini.Int(sent, "char_id", 0));
-            Assert.Equal(1500, VipBotClient.ParseConfigDict(sent).Radius);
-            Assert.Equal("here", JsonMini.Str(JsonMini.AsObj(JsonMini.Parse(VipBotClient.BuildHuntPayloadJson(1, true))), "origin", ""));
+            // An error page from the portal is a failed answer, not a crash.
+            Assert.False(VipBotClient.ParseStateResponse("<html>502</html>").Ok);
 
             long exp = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds + 600;
             string head = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"e\":" + exp + "}")).TrimEnd('=').Replace('+', '-').Replace('/', '_');

@@ -1,6 +1,8 @@
 extern alias portal;
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using portal::IxdeVio.Stubs;
@@ -88,6 +90,48 @@ namespace IxdeVio.Tests
         public static void Delete(string dir)
         {
             try { Directory.Delete(dir, true); } catch (Exception) { }
+        }
+
+        /// <summary>The first control under root, at any depth, of type T that matches.</summary>
+        public static T Find<T>(System.Windows.Forms.Control root, Func<T, bool> match) where T : System.Windows.Forms.Control
+        {
+            foreach (System.Windows.Forms.Control c in root.Controls)
+            {
+                T t = c as T;
+                if (t != null && match(t)) return t;
+                T inner = Find(c, match);
+                if (inner != null) return inner;
+            }
+            return null;
+        }
+    }
+
+    /// <summary>Processes the tests start, found and ended through /proc.</summary>
+    public static class Running
+    {
+        /// <summary>Pids of the processes whose command line holds all the given words.</summary>
+        public static int[] Processes(params string[] words)
+        {
+            var found = new System.Collections.Generic.List<int>();
+            foreach (string d in Directory.GetDirectories("/proc"))
+            {
+                int pid;
+                if (!int.TryParse(Path.GetFileName(d), out pid)) continue;
+                string cmd;
+                try { cmd = File.ReadAllText(Path.Combine(d, "cmdline")).Replace('\0', ' '); } catch (Exception) { continue; }
+                if (words.All(w => cmd.Contains(w))) found.Add(pid);
+            }
+            return found.ToArray();
+        }
+
+        public static void Kill(int pid)
+        {
+            try { using (Process p = Process.GetProcessById(pid)) { p.Kill(); p.WaitForExit(5000); } } catch (Exception) { }
+        }
+
+        public static void KillAll(params string[] words)
+        {
+            foreach (int pid in Processes(words)) Kill(pid);
         }
     }
 }

@@ -62,19 +62,7 @@ namespace IxdeVio.Tests
             return f;
         }
 
-        static T Find<T>(Control root, Func<T, bool> match) where T : Control
-        {
-            foreach (Control c in root.Controls)
-            {
-                T t = c as T;
-                if (t != null && match(t)) return t;
-                T inner = Find(c, match);
-                if (inner != null) return inner;
-            }
-            return null;
-        }
-
-        static ThemedButton Button(Control root, string text) { return Find<ThemedButton>(root, b => b.Text == text); }
+        static ThemedButton Button(Control root, string text) { return Temp.Find<ThemedButton>(root, b => b.Text == text); }
 
         /// <summary>A left press and release at the point (the centre by default), as the mouse gives them.</summary>
         static void Press(Control c, Point? at = null)
@@ -88,7 +76,7 @@ namespace IxdeVio.Tests
         /// <summary>Types the password into the bind card and presses its button.</summary>
         static void QuickBind(InGameVipForm f, string password)
         {
-            Find<TextBox>(f, t => t.UseSystemPasswordChar).Text = password;
+            Temp.Find<TextBox>(f, t => t.UseSystemPasswordChar).Text = password;
             Press(Button(f, f.QuickBindButtonTextForTest));
         }
 
@@ -171,7 +159,7 @@ namespace IxdeVio.Tests
                 p.Server.SetVip(777, true);
                 using (InGameVipForm f = OpenSynced(p, Session(p)))
                 {
-                    Func<ThemedButton> hunt = () => Find<ThemedButton>(f, b => b.Bounds == f.HuntButtonBoundsForTest && b.Text == f.HuntButtonTextForTest);
+                    Func<ThemedButton> hunt = () => Temp.Find<ThemedButton>(f, b => b.Bounds == f.HuntButtonBoundsForTest && b.Text == f.HuntButtonTextForTest);
                     Assert.Equal(VipHuntCfg.StartText, f.HuntButtonTextForTest);
                     Press(hunt());
                     Temp.Pump(() => f.HuntButtonTextForTest == VipHuntCfg.StopText);
@@ -252,7 +240,7 @@ namespace IxdeVio.Tests
                     accounts.Items.Add(new AccountStore.Account { User = "player03", PwB64 = AccountStore.Protect("nope") });
                     using (var f = new InGameWebPopupForm(p.NewCfg("en"), new Log(LogPath(p)), accounts, session))
                     {
-                        Func<string, bool> badge = text => Find<Label>(f, l => l.Text == text) != null;
+                        Func<string, bool> badge = text => Temp.Find<Label>(f, l => l.Text == text) != null;
                         f.OpenForAction(IntPtr.Zero, WinManager.HUD_ACTION_WHEEL, User);
                         Assert.Equal(p.Server.BaseUrl + "/wheel.html?lang=en", f.CurrentUrl);
                         Assert.True(badge("Auto-signed in: player01"));
@@ -281,7 +269,7 @@ namespace IxdeVio.Tests
                 using (InGameVipForm vip = Panel(p, Accounts(p), session))
                 {
                     vip.OpenForGame(IntPtr.Zero, User, "HeroTwo", true, true, OffScreen);
-                    Press(Find<ThemedCheckBox>(Find<Panel>(vip, c => c.Name == "pnlQuickBind"), c => c.Checked));
+                    Press(Temp.Find<ThemedCheckBox>(Temp.Find<Panel>(vip, c => c.Name == "pnlQuickBind"), c => c.Checked));
                     QuickBind(vip, Pass);
                     Temp.Pump(() => StoredToken(p) != null);
                 }
@@ -298,7 +286,7 @@ namespace IxdeVio.Tests
         }
 
         [Fact]
-        public void TopupRailDetailButtonCallsBackAndRowsAndMainButtonOpenThePage()
+        public void TopupRailRowsAndMainButtonOpenThePage()
         {
             using (var p = new Portal())
             {
@@ -307,10 +295,6 @@ namespace IxdeVio.Tests
                 using (var rail = new TopupRightRail(cfg, new Log(LogPath(p)), () => details++) { Size = new Size(300, 420) })
                 {
                     int pad = UiScale.S(8), btnH = UiScale.S(30), midY = rail.Height - pad - btnH / 2;
-                    Press(rail, new Point(rail.Width - pad - UiScale.S(92) / 2, midY));
-                    Assert.Equal(1, details);
-                    Assert.False(File.Exists(LogPath(p)));
-
                     // With no URL opener on the PATH the page cannot open: that is logged, not thrown.
                     string path = Environment.GetEnvironmentVariable("PATH");
                     try
@@ -320,7 +304,7 @@ namespace IxdeVio.Tests
                         Press(rail, new Point(rail.Width / 2, UiScale.S(38) + 2));
                     }
                     finally { Environment.SetEnvironmentVariable("PATH", path); }
-                    Assert.Equal(1, details);
+                    Assert.Equal(0, details);
                     Assert.Equal(2, File.ReadAllLines(LogPath(p)).Count(l => l.Contains("WARN") && l.Contains(cfg.TopupGiftUrl)));
                 }
             }

@@ -53,22 +53,10 @@ namespace IxdeVio.Tests
             public void Dispose()
             {
                 Win.Dispose();
-                foreach (uint pid in WinManager.GamePids(P.Installed("system")))
-                    try { Process.GetProcessById((int)pid).Kill(); } catch (Exception) { }
+                foreach (uint pid in WinManager.GamePids(P.Installed("system"))) Running.Kill((int)pid);
                 P.Dispose();
                 L10n.Current = prevLang;
             }
-        }
-
-        static T Find<T>(Control root) where T : Control
-        {
-            foreach (Control c in root.Controls)
-            {
-                if (c is T) return (T)c;
-                T inner = Find<T>(c);
-                if (inner != null) return inner;
-            }
-            return null;
         }
 
         [Fact]
@@ -111,16 +99,29 @@ namespace IxdeVio.Tests
         }
 
         [Fact]
-        public void LanguageSwitchSavesAndAppliesTheOverlay()
+        public void LanguageSwitchSavesTheGatePortAndAppliesTheOverlay()
         {
             using (var s = new Setup())
             {
                 var en = LangOverlayManifest.Parse(File.ReadAllText(s.P.ClientFile("lang_en/manifest_en.json")), "");
                 s.Win.ToggleLanguage();
                 s.Wait();
-                Assert.Equal("en", Cfg.Load(Path.Combine(s.App, "launcher.json"), "").Language);
+                Cfg saved = Cfg.Load(Path.Combine(s.App, "launcher.json"), "");
+                Assert.Equal("en", saved.Language);
+                Assert.Equal(1976, saved.GatePort);
                 Assert.Contains("EN ✓", MainForm.LangButtonText());
                 foreach (MFile f in en.Files) Assert.Equal(f.H, Engine.Md5File(s.P.Installed(f.P)));
+
+                // The English client connects to the gate on 1976 and counts as online there.
+                using (var gate = new GateListener(1976))
+                {
+                    gate.Start();
+                    s.Win.StartGame(-1);
+                    s.Wait();
+                    Temp.Pump(() => gate.ConnectionCount == 1, 30);
+                    uint pid = WinManager.GamePids(s.P.Installed("system")).Single();
+                    Assert.True(TcpMonitor.OnlineByPid(saved.GatePort, new System.Collections.Generic.List<uint> { pid })[pid]);
+                }
 
                 s.Win.ToggleLanguage();
                 s.Wait();
@@ -142,7 +143,7 @@ namespace IxdeVio.Tests
                 Assert.Equal("MageFour", store.Items[0].PreferredChar);
                 Assert.DoesNotContain("pass5678", File.ReadAllText(Path.Combine(s.App, "accounts.json")));
 
-                TopupRightRail rail = Find<TopupRightRail>(s.Win);
+                TopupRightRail rail = Temp.Find<TopupRightRail>(s.Win, r => true);
                 int pad = UiScale.S(8);
                 var at = new MouseEventArgs(MouseButtons.Left, 1, rail.Width - pad - UiScale.S(46), rail.Height - pad - UiScale.S(15), 0);
                 typeof(TopupRightRail).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(rail, new object[] { at });
@@ -172,12 +173,12 @@ namespace IxdeVio.Tests
                         Temp.Pump(() => closed, 90);
                         // The worker it handed to swaps the file in and starts it again.
                         Temp.Pump(() => File.ReadAllBytes(exe).SequenceEqual(File.ReadAllBytes(next)), 90);
-                        Temp.Pump(() => ProcessTests.Processes(exe, SelfUpdate.AppliedArg).Length > 0, 90);
+                        Temp.Pump(() => Running.Processes(exe, SelfUpdate.AppliedArg).Length > 0, 90);
                     }
                     finally
                     {
                         win.Dispose();
-                        foreach (int pid in ProcessTests.Processes(exe)) try { Process.GetProcessById(pid).Kill(); } catch (Exception) { }
+                        Running.KillAll(exe);
                     }
                 }
             }
