@@ -20,6 +20,11 @@ namespace IxdeVio.Tests
         public readonly string Root;
         public readonly PortalServer Server;
 
+        // Mono runs a synchronous HttpWebRequest over async steps that need pool threads. The
+        // launcher's background fetches and the portal's handlers share one pool, which starts at
+        // the CPU count and grows slowly, so a request could wait out its 10 s timeout.
+        static Portal() { System.Threading.ThreadPool.SetMinThreads(32, 32); }
+
         public Portal(string launcherExe = null, string gameExe = null)
         {
             Dir = Temp.NewDir();
