@@ -67,9 +67,12 @@ namespace IxdeVio.Tests
                     {
                         Assert.Equal(0, code);
                         Assert.Contains("applied", output);
+                        // The restarted launcher finds itself up to date and marks the stamp "ok"; a
+                        // running process is no proof, as its command line may be caught mid-start.
+                        string stamp = Path.Combine(Path.GetDirectoryName(exe), SelfUpdate.StampName);
                         DateTime until = DateTime.UtcNow.AddSeconds(90);
-                        while (DateTime.UtcNow < until && Running.Processes(exe, SelfUpdate.AppliedArg).Length == 0) Thread.Sleep(200);
-                        Assert.NotEmpty(Running.Processes(exe, SelfUpdate.AppliedArg));
+                        while (DateTime.UtcNow < until && SelfUpdateStamp.Load(stamp).Phase != "ok") Thread.Sleep(200);
+                        Assert.Equal("ok", SelfUpdateStamp.Load(stamp).Phase);
                         Assert.Equal(File.ReadAllBytes(next), File.ReadAllBytes(exe));
                     }
                     finally
