@@ -30,7 +30,8 @@ namespace IxdeVio
                 else if (a == "--log" && i + 1 < args.Length) logPath = args[++i];
                 else if (a == "--report" && i + 1 < args.Length) reportPath = args[++i];
                 else if (a == "--no-resume") resume = false;
-                else if (a == "--retries" && i + 1 < args.Length) retries = int.Parse(args[++i], CultureInfo.InvariantCulture);
+                // A value that is not a number falls through to the unknown-arg branch.
+                else if (a == "--retries" && i + 1 < args.Length && int.TryParse(args[++i], NumberStyles.Integer, CultureInfo.InvariantCulture, out retries)) { }
                 else { Console.Error.WriteLine("unknown arg: " + a); return 2; }
             }
             string cfgPath = Path.Combine(exeDir, "launcher.json");

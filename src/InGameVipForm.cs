@@ -285,8 +285,8 @@ namespace IxdeVio
             string[] prefer = new string[] { "Microsoft JhengHei", "PMingLiU", "SimSun", "Segoe UI" };
             using (System.Drawing.Text.InstalledFontCollection ifc = new System.Drawing.Text.InstalledFontCollection())
             {
-                foreach (var fam in ifc.Families)
-                    foreach (string pref in prefer)
+                foreach (string pref in prefer)
+                    foreach (var fam in ifc.Families)
                         if (fam.Name == pref) return new Font(fam.Name, size, style);
             }
             return new Font(SystemFonts.DefaultFont.Name, size, style);

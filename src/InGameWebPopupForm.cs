@@ -188,8 +188,11 @@ namespace IxdeVio {
             // With no token the URL is returned unchanged, so refresh and navigation fall back to
             // the bare page.
             if (string.IsNullOrEmpty(url) || string.IsNullOrEmpty(token)) return url;
-            string sep = url.IndexOf('?') >= 0 ? "&" : "?";
-            string outUrl = url + sep + "midevan_token=" + Uri.EscapeDataString(token);
+            // The query parameter goes before any fragment; "p#s" becomes "p?midevan_token=t#s".
+            int frag = url.IndexOf('#');
+            string baseUrl = frag >= 0 ? url.Substring(0, frag) : url;
+            string sep = baseUrl.IndexOf('?') >= 0 ? "&" : "?";
+            string outUrl = baseUrl + sep + "midevan_token=" + Uri.EscapeDataString(token) + (frag >= 0 ? url.Substring(frag) : "");
             // The token goes in both the query and the fragment so a page can read it either way.
             // The fragment is added only when the URL has none; for example "a?x=1" with token "t"
             // becomes "a?x=1&midevan_token=t#token=t".
@@ -252,8 +255,8 @@ namespace IxdeVio {
                 lblAuthBadge.ForeColor = UiTheme.Current.Text;
                 string api = cfg.ResolveApiBaseUrl();
                 // Copies are taken because the worker finishes later, and a second OpenForAction
-                // may change currentUser and currentUrl before then; the result is always applied
-                // to the user and page that started this login.
+                // may change currentUser and currentUrl before then; the result is then dropped,
+                // so the later open keeps its own page and sign-in.
                 string uCopy = currentUser; string urlCopy = currentUrl;
                 ThreadPool.QueueUserWorkItem(_ => {
                     string gotTok = ""; string errMsg = "";
@@ -267,6 +270,7 @@ namespace IxdeVio {
                         // a close that lands between this check and the call.
                         if (IsDisposed || !IsHandleCreated) return;
                         BeginInvoke((MethodInvoker)delegate {
+                            if (uCopy != currentUser || urlCopy != currentUrl) return;
                             if (ok && !string.IsNullOrEmpty(gotTok)) {
                                 if (session != null) session.SetToken(uCopy, gotTok, true, true);
                                 pendingToken = gotTok;

@@ -284,15 +284,16 @@ public sealed class WinManager
             RECT r;
             if (!GetWindowRect(hWnd, out r)) return true;
             bool hasOwner = GetWindow(hWnd, GW_OWNER) != IntPtr.Zero;
+            // Hidden and minimised windows are listed too, so ShowAll can bring them back. A
+            // minimised window's rectangle is only its caption, so its size is not checked.
+            bool minimized = IsIconic(hWnd);
             bool looksLikeMain = IsMainGameWindow(title, cls.ToString(), hasOwner,
-                IsWindowVisible(hWnd) && !IsIconic(hWnd), r.Right - r.Left, r.Bottom - r.Top);
+                true, minimized ? 200 : r.Right - r.Left, minimized ? 200 : r.Bottom - r.Top);
             if (!looksLikeMain) return true;
             // A handle is added once even if enumeration reports it again.
             if (seen.ContainsKey(hWnd)) return true;
             seen[hWnd] = true;
-            // Only visible, non-minimised windows reach this point, so these flags are fixed
-            // values.
-            result.Add(new WinInfo { Hwnd = hWnd, Pid = pid, Title = title, Visible = true, Minimized = false });
+            result.Add(new WinInfo { Hwnd = hWnd, Pid = pid, Title = title, Visible = IsWindowVisible(hWnd), Minimized = minimized });
             return true;
         }, IntPtr.Zero);
         return result;
@@ -511,6 +512,7 @@ public sealed class TcpMonitor
     public const int TCP_TABLE_OWNER_PID_ALL = 5;
     public const int AF_INET = 2;
     public const int MIB_TCP_STATE_ESTAB = 5;
+    public const uint ERROR_INSUFFICIENT_BUFFER = 122;
 
     public sealed class Row
     {
@@ -537,10 +539,16 @@ public sealed class TcpMonitor
         GetExtendedTcpTable(null, ref buf, false, AF_INET, TCP_TABLE_OWNER_PID_ALL, 0);
         // If no size came back, fall back to 64 KB.
         if (buf <= 0) buf = 64 * 1024;
-        byte[] data = new byte[buf];
-        uint r = GetExtendedTcpTable(data, ref buf, false, AF_INET, TCP_TABLE_OWNER_PID_ALL, 0);
-        // Any non-zero result yields an empty list, including a table that grew between the two
-        // calls. Callers then see no connections at all.
+        byte[] data;
+        uint r;
+        // A table that grew since the size was reported fails with ERROR_INSUFFICIENT_BUFFER and
+        // the new size in buf, so the fill is tried again at that size.
+        do
+        {
+            data = new byte[buf];
+            r = GetExtendedTcpTable(data, ref buf, false, AF_INET, TCP_TABLE_OWNER_PID_ALL, 0);
+        } while (r == ERROR_INSUFFICIENT_BUFFER);
+        // Any other non-zero result yields an empty list. Callers then see no connections at all.
         if (r != 0) return rows;
         int n = BitConverter.ToInt32(data, 0);
         // Each row holds six 4-byte fields: state, local address, local port, remote address,
@@ -601,8 +609,8 @@ public sealed class GameSettings
     {
         lines.Clear();
         if (!File.Exists(IniPath)) return;
-        // The file is read as ASCII, so non-ASCII bytes come in as '?'.
-        foreach (string raw in File.ReadAllLines(IniPath, Encoding.ASCII))
+        // The file is read in the game's code page 950, as Save writes it, so text in it survives.
+        foreach (string raw in File.ReadAllLines(IniPath, Encoding.GetEncoding(950)))
         {
             string trimmed = raw.Trim();
             string section = "";
@@ -717,8 +725,8 @@ public sealed class GameSettings
             sb.Append(line.Key);
             sb.Append("\r\n");
         }
-        // Written as ASCII with CRLF endings. Non-ASCII characters are replaced by '?'.
-        File.WriteAllText(IniPath, sb.ToString(), Encoding.ASCII);
+        // Written in code page 950 with CRLF endings.
+        File.WriteAllText(IniPath, sb.ToString(), Encoding.GetEncoding(950));
     }
 }
 }

@@ -152,6 +152,7 @@ namespace IxdeVio
             }
             // ---- language pill caption ----
             {
+                string pillLang = L10n.Current;
                 L10n.Current = "en";
                 string capEn = MainForm.LangButtonText();
                 Check("lang_button_en_caption", capEn.Contains("EN ✓") && capEn.Contains("🌐"), capEn);
@@ -160,6 +161,7 @@ namespace IxdeVio
                 string capTc = MainForm.LangButtonText();
                 Check("lang_button_tc_caption", capTc.Contains("繁中 ✓") && capTc.Contains("EN"), capTc);
                 Check("l10n_isen_false", !L10n.IsEn, "L10n.IsEn true in tc");
+                L10n.Current = pillLang;
             }
             // ---- embedded EN manifest sha256 pinned ----
             Check("embedded_en_manifest_sha_preserved",

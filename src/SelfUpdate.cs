@@ -671,7 +671,8 @@ namespace IxdeVio
                 ProcessStartInfo psi = new ProcessStartInfo();
                 psi.FileName = exePath;
                 // args: worker <pid> <dir> <tmp> <replacedName>
-                string args = "--selfupdate-worker " + pid.ToString(CultureInfo.InvariantCulture) + " \"" + dir + "\"";
+                // A trailing backslash, as in a drive root, is doubled so it does not escape the quote.
+                string args = "--selfupdate-worker " + pid.ToString(CultureInfo.InvariantCulture) + " \"" + dir + (dir.EndsWith("\\") ? "\\" : "") + "\"";
                 args += " \"" + (externalTmp ?? "") + "\"";
                 // The running file name becomes the worker's replacedName, so the worker swaps the
                 // same file this process was started from.

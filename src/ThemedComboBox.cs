@@ -65,6 +65,13 @@ namespace IxdeVio
             if (e.Button == MouseButtons.Left && Items.Count > 0) ShowDropDown();
         }
 
+        // Arrow keys and Enter would otherwise go to dialog navigation and never reach OnKeyDown.
+        protected override bool IsInputKey(Keys keyData)
+        {
+            Keys k = keyData & Keys.KeyCode;
+            return k == Keys.Up || k == Keys.Down || k == Keys.Return || base.IsInputKey(keyData);
+        }
+
         protected override void OnKeyDown(KeyEventArgs e)
         {
             base.OnKeyDown(e);
@@ -87,6 +94,8 @@ namespace IxdeVio
             menu.Renderer = new DarkMenuRenderer();
             // The popup is at least as wide as the box.
             menu.MinimumSize = new Size(Width, 0);
+            // The selected entry's bold font is not disposed with its item, so it goes with the strip.
+            Font bold = null;
             for (int i = 0; i < Items.Count; i++)
             {
                 // Copy per iteration. A for loop shares i, so capturing it would give every
@@ -95,7 +104,7 @@ namespace IxdeVio
                 ToolStripMenuItem it = new ToolStripMenuItem(Items[i].ToString());
                 it.ForeColor = UiTheme.Current.Text;
                 it.BackColor = UiTheme.Current.Card;
-                if (i == sel) it.Font = new Font(Font, FontStyle.Bold);
+                if (i == sel) it.Font = bold = new Font(Font, FontStyle.Bold);
                 it.Click += delegate { SelectedIndex = idx; };
                 menu.Items.Add(it);
             }
@@ -114,6 +123,7 @@ namespace IxdeVio
                     BeginInvoke(new MethodInvoker(delegate
                     {
                         if (dying != null && !dying.IsDisposed) dying.Dispose();
+                        if (bold != null) bold.Dispose();
                     }));
             };
             // Opens one pixel below the box's bottom edge.

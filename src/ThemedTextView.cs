@@ -56,7 +56,8 @@ namespace IxdeVio
             lines.Clear();
             // CRLF must be replaced before a lone CR, or each CRLF would yield two breaks.
             string src = body.Replace("\r\n", "\n").Replace('\r', '\n');
-            int pad = UiScale.S(16);
+            // Rows are wrapped to the width OnPaint draws them in: both side pads and the thumb margin.
+            int pad = UiScale.S(8) * 2 + UiScale.S(8);
             int usable = ClientSize.Width - pad;
             // A 40 px floor means a tiny or unsized control still fits a few characters per row.
             if (usable < 40) usable = 40;
@@ -84,7 +85,7 @@ namespace IxdeVio
                     lines.Add(cur.ToString());
                 }
             }
-            int visible = Math.Max(1, ClientSize.Height / LineHeight());
+            int visible = Math.Max(1, (ClientSize.Height - UiScale.S(4)) / LineHeight());
             int max = Math.Max(0, lines.Count - visible);
             // Clamp after reflowing so that fewer rows never leave scroll past the last page.
             if (scroll > max) scroll = max;
@@ -96,7 +97,7 @@ namespace IxdeVio
             base.OnMouseWheel(e);
             // Scrolls a fixed two rows per notch, whatever the Delta size.
             int step = e.Delta > 0 ? -2 : 2;
-            int visible = Math.Max(1, ClientSize.Height / LineHeight());
+            int visible = Math.Max(1, (ClientSize.Height - UiScale.S(4)) / LineHeight());
             int max = Math.Max(0, lines.Count - visible);
             scroll += step;
             if (scroll < 0) scroll = 0;

@@ -40,6 +40,16 @@ namespace IxdeVio
             fTag = TopupGiftCatalog.PickFont(7.2f, FontStyle.Bold);
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                tip.Dispose();
+                fHead.Dispose(); fPill.Dispose(); fRowTitle.Dispose(); fRowBody.Dispose(); fTag.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
         /// <summary>
         /// Labels are resolved through L10n at paint time, so a repaint is enough to switch
         /// language.

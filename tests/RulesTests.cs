@@ -224,7 +224,7 @@ namespace IxdeVio.Tests
             try
             {
                 string ini = Path.Combine(dir, "game.ini");
-                File.WriteAllText(ini, "top=1\r\n[Video]\r\n Width = 800\r\n; note\r\n[Sound]\r\nvol=3\r\n");
+                File.WriteAllText(ini, "top=1\r\n[Video]\r\n Width = 800\r\n; note \u6d77\u76dc\r\n[Sound]\r\nvol=3\r\n", Encoding.GetEncoding(950));
                 var g = new GameSettings(ini);
                 g.Load();
                 Assert.Equal("800", g.Get("video", "WIDTH", ""));
@@ -234,7 +234,7 @@ namespace IxdeVio.Tests
                 g.Set("Video", "height", "768");
                 g.Set("Net", "port", "1978");
                 g.Save();
-                Assert.Equal("top=1\r\n[Video]\r\n Width =1024\r\n; note\r\nheight=768\r\n[Sound]\r\nvol=3\r\n\r\n[Net]\r\nport=1978\r\n", File.ReadAllText(ini));
+                Assert.Equal("top=1\r\n[Video]\r\n Width =1024\r\n; note \u6d77\u76dc\r\nheight=768\r\n[Sound]\r\nvol=3\r\n\r\n[Net]\r\nport=1978\r\n", File.ReadAllText(ini, Encoding.GetEncoding(950)));
                 Assert.Contains("800", File.ReadAllText(ini + ".bak"));
             }
             finally { Temp.Delete(dir); }

@@ -1,6 +1,7 @@
 extern alias portal;
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -67,6 +68,27 @@ namespace IxdeVio.Tests
                 var a = s.P.NewEngine().LoadAnnouncement();
                 Temp.Pump(() => s.Win.AnnouncementText.Contains(a.History[1].Title));
                 Assert.StartsWith(a.Title, s.Win.AnnouncementText);
+
+                // Scrolled to its end, the announcement view draws its last row at every height.
+                ThemedTextView view = Temp.Find<ThemedTextView>(s.Win, v => v.Text == s.Win.AnnouncementText);
+                view.Dock = DockStyle.None;
+                view.Text = new string('\n', 10) + "END";
+                MethodInfo wheel = typeof(ThemedTextView).GetMethod("OnMouseWheel", BindingFlags.Instance | BindingFlags.NonPublic);
+                MethodInfo paint = typeof(ThemedTextView).GetMethod("OnPaint", BindingFlags.Instance | BindingFlags.NonPublic);
+                for (int h = 40; h < 80; h++)
+                {
+                    view.Size = new Size(UiScale.S(300), h);
+                    for (int i = 0; i < 10; i++) wheel.Invoke(view, new object[] { new MouseEventArgs(MouseButtons.None, 0, 0, 0, -120) });
+                    using (var bmp = new Bitmap(UiScale.S(300), h))
+                    {
+                        using (Graphics g = Graphics.FromImage(bmp)) paint.Invoke(view, new object[] { new PaintEventArgs(g, view.ClientRectangle) });
+                        Color bg = bmp.GetPixel(0, 0);
+                        bool ink = false;
+                        for (int x = 0; x < UiScale.S(290) && !ink; x++)
+                            for (int y = 0; y < h && !ink; y++) ink = bmp.GetPixel(x, y) != bg;
+                        Assert.True(ink, "height " + h);
+                    }
+                }
             }
         }
 
@@ -142,6 +164,18 @@ namespace IxdeVio.Tests
                 Assert.Equal("pass5678", AccountStore.Unprotect(store.Items[0].PwB64));
                 Assert.Equal("MageFour", store.Items[0].PreferredChar);
                 Assert.DoesNotContain("pass5678", File.ReadAllText(Path.Combine(s.App, "accounts.json")));
+
+                // The account box is picked with the keyboard: the key goes through the window's
+                // pre-processing, as the message loop hands it on, and then to the box.
+                s.Win.SaveAccount("player01", "pass1234", "");
+                ThemedComboBox box = Temp.Find<ThemedComboBox>(s.Win, c => true);
+                Temp.Find<NavStrip>(s.Win, n => true).SelectedIndex = 1;
+                box.SelectedIndex = 0;
+                box.Focus();
+                Message down = Message.Create(box.Handle, 0x100, new IntPtr((int)Keys.Down), IntPtr.Zero);
+                if (box.PreProcessControlMessage(ref down) != PreProcessControlState.MessageProcessed)
+                    typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(box, new object[] { down });
+                Assert.Equal(1, box.SelectedIndex);
 
                 TopupRightRail rail = Temp.Find<TopupRightRail>(s.Win, r => true);
                 int pad = UiScale.S(8);
